@@ -1,0 +1,1202 @@
+  using Microsoft.Win32;
+using System;
+using System.CodeDom.Compiler;
+using System.Collections.Generic;
+using System.IO;
+using System.IO.Ports;
+using System.Runtime.CompilerServices;
+using System.Text;
+using System.Threading;
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Input;
+using System.Windows.Markup;
+using System.Windows.Media;
+using System.Windows.Media.Animation;
+using System.Windows.Media.Effects;
+using System.Windows.Media.Media3D;
+using System.Windows.Media.TextFormatting;
+using System.Windows.Threading;
+
+namespace ZenmeVex
+{
+	public partial class Window1 : Window, IComponentConnector
+	{
+		public Window1()
+		{
+			this.InitializeComponent();
+			bool missingDir = !Directory.Exists(Window1.workParth);
+			if (missingDir)
+			{
+				Directory.CreateDirectory(Window1.workParth);
+			}
+			Log.DPC("Program is Run");
+		}
+
+		private void button1_Click(object sender, RoutedEventArgs e)
+		{
+			this.openFileDialog1.InitialDirectory = Window1.workParth;
+			string fileToOpen = "";
+			this.openFileDialog1.FileName = "";
+			bool? dialogResult = this.openFileDialog1.ShowDialog();
+			bool accepted = dialogResult.GetValueOrDefault() && dialogResult != null;
+			if (accepted)
+			{
+				try
+				{
+					fileToOpen = this.openFileDialog1.FileName;
+				}
+				catch (Exception ex)
+				{
+					MessageBox.Show("Error: Could not read file from disk. Original error: " + ex.Message);
+					return;
+				}
+			}
+			bool noFile = fileToOpen == "";
+			if (!noFile)
+			{
+				string content = File.ReadAllText(fileToOpen);
+				this.textBox1.Text = this.textBox1.Text + '\n' + content;
+			}
+		}
+
+		private void button2_Click(object sender, RoutedEventArgs e)
+		{
+			this.textBox1.Text = "";
+		}
+
+		private void button3_Click(object sender, RoutedEventArgs e)
+		{
+			this.FindeRFID();
+		}
+
+		private bool WaitAnswer(int secunds)
+		{
+			if (secunds == 0)
+			{
+				return false;
+			}
+			bool result;
+			while (Bpu.f_waitSt)
+			{
+				Thread.Sleep(1000);
+				secunds--;
+				bool timedOut = secunds == 0;
+				if (timedOut)
+				{
+					result = false;
+					return result;
+				}
+			}
+			result = true;
+			return result;
+		}
+
+		private void Window_Loaded(object sender, RoutedEventArgs e)
+		{
+			bool keysFileExists = File.Exists(Window1.workParth + "keys.txt");
+			if (keysFileExists)
+			{
+				this.comboBoxKeyVal.Items.Clear();
+				this.saveKeys = File.ReadAllLines(Window1.workParth + "keys.txt");
+				for (int i = 0; i < this.saveKeys.Length; i++)
+				{
+					this.comboBoxKeyVal.Items.Add(this.saveKeys[i]);
+				}
+			}
+			else
+			{
+				int itemCount = this.comboBoxKeyVal.Items.Count;
+				string[] keys = new string[itemCount];
+				for (int j = 0; j < itemCount; j++)
+				{
+					string item = this.comboBoxKeyVal.Items[j].ToString();
+					int colonPos = item.IndexOf(":");
+					item = item.Remove(0, colonPos + 2);
+					keys[j] = item;
+				}
+				File.WriteAllLines(Window1.workParth + "keys.txt", keys);
+				this.saveKeys = keys;
+			}
+			this.comboBoxRDFrom.SelectedIndex = -1;
+			this.comboBoxRDTo.SelectedIndex = -1;
+			this.comboBoxWdFrom.SelectedIndex = -1;
+			this.timer3.Interval = new TimeSpan(0, 0, 1);
+			this.timer3.Tick += this.timer3_Tick;
+			this.timer3.Start();
+			Bpu.f_rfidMode = true;
+		}
+
+		private void timer3_Tick(object sender, EventArgs e)
+		{
+			bool isOpen = Bpu.Sp.IsOpen;
+			if (isOpen)
+			{
+				bool ctsHolding = Bpu.Sp.CtsHolding;
+				if (ctsHolding)
+				{
+					this.Prn_rdy.Fill = Brushes.Green;
+				}
+				else
+				{
+					this.Prn_rdy.Fill = Brushes.Red;
+				}
+			}
+			else
+			{
+				this.Prn_rdy.Fill = Brushes.Red;
+			}
+		}
+
+		private void button4_Click(object sender, RoutedEventArgs e)
+		{
+			int sectorFrom = 0;
+			int sectorTo = 0;
+			bool portClosed = !Bpu.Sp.IsOpen;
+			if (portClosed)
+			{
+				MessageBox.Show("ПОРТ ЗАКРЫТ");
+			}
+			else
+			{
+				bool? readAll = this.checkBoxRd.IsChecked;
+				if (!readAll.GetValueOrDefault() && readAll != null)
+				{
+					this.AdrFrom = this.comboBoxRDFrom.Text.ToString();
+					this.AdrTo = this.comboBoxRDTo.Text.ToString();
+					sectorFrom = Convert.ToInt32(this.AdrFrom);
+					sectorTo = Convert.ToInt32(this.AdrTo);
+					bool reversed = sectorTo < sectorFrom;
+					if (reversed)
+					{
+						this.AdrTo = this.AdrFrom;
+						this.comboBoxRDTo.Text = this.AdrFrom;
+					}
+					int bufferSize = 0;
+					for (int i = sectorFrom; i < sectorTo + 1; i++)
+					{
+						bool smallSector = i < 32;
+						if (smallSector)
+						{
+							bufferSize += 48;
+						}
+						else
+						{
+							bufferSize += 240;
+						}
+					}
+					bool tooLarge = bufferSize > 1000;
+					if (tooLarge)
+					{
+						MessageBox.Show("Превышен лимит объема буфера считывателя\n разбейте на несколько частей");
+						return;
+					}
+				}
+				byte[] command = new byte[]
+				{
+					27,
+					22
+				};
+				string cardType = "";
+				switch (this.typeRF)
+				{
+				case 1:
+					readAll = this.checkBoxRd.IsChecked;
+					if (readAll.GetValueOrDefault() && readAll != null)
+					{
+						this.AdrFrom = "00";
+						sectorFrom = 0;
+						this.AdrTo = "15";
+						sectorTo = 15;
+					}
+					cardType = "1";
+					break;
+				case 2:
+					readAll = this.checkBoxRd.IsChecked;
+					if (readAll.GetValueOrDefault() && readAll != null)
+					{
+						this.AdrFrom = "04";
+						sectorFrom = 4;
+						this.AdrTo = "15";
+						sectorTo = 15;
+					}
+					cardType = "2";
+					break;
+				case 4:
+					readAll = this.checkBoxRd.IsChecked;
+					if (readAll.GetValueOrDefault() && readAll != null)
+					{
+						this.AdrFrom = "00";
+						sectorFrom = 0;
+						this.AdrTo = "39";
+						sectorTo = 39;
+					}
+					cardType = "4";
+					break;
+				}
+				this.logstr = string.Concat(new string[]
+				{
+					"1B 16 '",
+					cardType,
+					"' '",
+					this.AdrFrom,
+					"' '",
+					this.AdrTo,
+					"'"
+				});
+				Log.DPC(this.logstr);
+				Bpu.f_waitSt = true;
+				Bpu.Sp.Write(command, 0, 2);
+				Bpu.Sp.Write(cardType + this.AdrFrom + this.AdrTo);
+				bool noAnswer = !this.WaitAnswer(10);
+				if (noAnswer)
+				{
+					Log.DPC("ПРИНТЕР НЕ ОТВЕЧАЕТ");
+					MessageBox.Show("ПРИНТЕР НЕ ОТВЕЧАЕТ");
+				}
+				else
+				{
+					this.BufByte = new byte[Bpu.BufByte.Length];
+					this.InpBuf = new int[Bpu.InpBuf.Length];
+					Array.Copy(Bpu.BufByte, this.BufByte, Bpu.BufByte.Length);
+					Array.Copy(Bpu.InpBuf, this.InpBuf, Bpu.InpBuf.Length);
+					this.InpStr = Bpu.InpStr;
+					this.InpStrHex = Bpu.InpStrHex;
+					bool? dump = this.checkBoxDump.IsChecked;
+					if (!dump.GetValueOrDefault() && dump != null)
+					{
+						this.textBox1.Text = this.textBox1.Text + '\n' + Bpu.InpStrHex;
+					}
+					int status = Bpu.InpBuf[2];
+					if (status <= 128)
+					{
+						if (status == 0)
+						{
+							MessageBox.Show("Получено " + this.BufByte.Length.ToString() + " Байт");
+							Log.DPC("Получено " + this.BufByte.Length.ToString() + " Байт");
+							bool? toFile = this.checkBoxRdFile.IsChecked;
+							if (toFile.GetValueOrDefault() && toFile != null)
+							{
+								byte[] data = new byte[this.BufByte.Length - 5];
+								Array.Copy(this.BufByte, 5, data, 0, this.BufByte.Length - 5);
+								File.WriteAllBytes(this.rdFileName, data);
+							}
+							string hex = this.InpStrHex.Remove(0, 14);
+							hex = hex.Replace("\n", "");
+							string rest = hex;
+							string sector = hex;
+							dump = this.checkBoxDump.IsChecked;
+							bool noDump = !(dump.GetValueOrDefault() && dump != null);
+							if (!noDump)
+							{
+								this.textBox1.Text = "";
+								for (int j = sectorFrom; j < sectorTo + 1; j++)
+								{
+									sector = rest.Remove(192);
+									rest = rest.Remove(0, 192);
+									this.sectorsStr[j] = sector;
+									this.sectorsStr[j] = this.sectorsStr[j].Insert(48, "\n");
+									this.sectorsStr[j] = this.sectorsStr[j].Insert(97, "\n");
+									this.sectorsStr[j] = this.sectorsStr[j].Insert(146, "\n");
+									this.sectorsStr[j] = this.sectorsStr[j].Insert(195, "\n");
+									this.textBox1.Text = this.textBox1.Text + "\nСектор № " + j.ToString() + "\n";
+									this.logToAscii(this.sectorsStr[j]);
+								}
+								this.textBox1.ScrollToEnd();
+							}
+						}
+						else if (status == 128)
+						{
+							Log.DPC("Ошибка спецификации команды " + this.logstr);
+							MessageBox.Show("Ошибка спецификации команды\n " + this.logstr);
+						}
+					}
+					else if (status != 241)
+					{
+						switch (status)
+						{
+						case 242:
+							Log.DPC("БСК не найдена");
+							MessageBox.Show("БСК не найдена");
+							break;
+						case 243:
+							Log.DPC("найдена неспецифицированная БСК");
+							MessageBox.Show("найдена неспецифицированная БСК");
+							break;
+						case 244:
+							Log.DPC("найдено более одной БСК ");
+							MessageBox.Show("найдено более одной БСК ");
+							break;
+						case 245:
+							Log.DPC("Ошибка доступа ");
+							MessageBox.Show("Ошибка доступа");
+							break;
+						case 246:
+							Log.DPC("Ошибка чтения ");
+							MessageBox.Show("Ошибка чтения");
+							break;
+						}
+					}
+					else
+					{
+						Log.DPC("считыватель неработоспособен");
+						MessageBox.Show("считыватель неработоспособен");
+					}
+				}
+			}
+		}
+
+		private void butWd_Click(object sender, RoutedEventArgs e)
+		{
+			bool portClosed = !Bpu.Sp.IsOpen;
+			if (portClosed)
+			{
+				MessageBox.Show("ПОРТ ЗАКРЫТ");
+			}
+			else
+			{
+				bool? lockChecked = this.checkBoxLock.IsChecked;
+				bool withLock = lockChecked.GetValueOrDefault() && lockChecked != null;
+				if (withLock)
+				{
+					MessageBoxResult answer = MessageBox.Show("После записи будет установлена защита зоны\n на чтение по ключу А\n на запись по ключу В  \nПродолжить? ", "Внимание!", MessageBoxButton.YesNo, MessageBoxImage.Question);
+					if (answer == MessageBoxResult.No)
+					{
+						this.checkBoxLock.IsChecked = new bool?(false);
+						return;
+					}
+				}
+				else
+				{
+					this.Zstr = "0";
+				}
+				int byteCount = 0;
+				byte[] data = new byte[1];
+				bool? fromFile = this.checkBoxWdFile.IsChecked;
+				if (fromFile.GetValueOrDefault() && fromFile != null)
+				{
+					data = File.ReadAllBytes(this.wdFileName);
+				}
+				else
+				{
+					data = this.win1251.GetBytes(this.textBoxWd.Text);
+				}
+				byteCount = data.Length;
+				bool empty = byteCount == 0;
+				if (empty)
+				{
+					MessageBox.Show("Размер буфера записи  в БСК нулевой ", "Запись в БСК");
+					Log.DPC("Размер буфера записи нулевой ");
+				}
+				else
+				{
+					bool tooLarge = data.Length > this.maxByteWd;
+					if (tooLarge)
+					{
+						MessageBox.Show("Превышение размера буфера записи в БСК", "Запись в БСК");
+						Log.DPC("Превышение размера буфера при записи в БСК");
+					}
+					else
+					{
+						byte[] command = new byte[]
+						{
+							27,
+							23
+						};
+						string cardType = "";
+						switch (this.typeRF)
+						{
+						case 1:
+							cardType = "1";
+							lockChecked = this.checkBoxLock.IsChecked;
+							if (lockChecked.GetValueOrDefault() && lockChecked != null)
+							{
+								this.Zstr = "2";
+							}
+							break;
+						case 2:
+							cardType = "2";
+							break;
+						case 4:
+							cardType = "4";
+							lockChecked = this.checkBoxLock.IsChecked;
+							if (lockChecked.GetValueOrDefault() && lockChecked != null)
+							{
+								this.Zstr = "2";
+							}
+							break;
+						}
+						this.logstr = string.Concat(new string[]
+						{
+							"1B 17 '",
+							cardType,
+							"' '",
+							this.Zstr,
+							"' '",
+							this.AdrFrom,
+							"'"
+						});
+						Bpu.f_waitSt = true;
+						Bpu.Sp.Write(command, 0, 2);
+						Bpu.Sp.Write(cardType + this.Zstr + this.AdrFrom);
+						byte[] etx = new byte[]
+						{
+							3
+						};
+						this.logstr = this.logstr + this.convToStrX2(data);
+						Log.DPC(this.logstr);
+						Bpu.Sp.Write(data, 0, data.Length);
+						Bpu.Sp.Write(etx, 0, 1);
+						bool noAnswer = !this.WaitAnswer(10);
+						if (noAnswer)
+						{
+							Log.DPC("ПРИНТЕР НЕ ОТВЕЧАЕТ");
+							MessageBox.Show("ПРИНТЕР НЕ ОТВЕЧАЕТ");
+						}
+						else
+						{
+							this.textBox1.Text = this.textBox1.Text + '\n' + Bpu.InpStrHex;
+							int status = Bpu.InpBuf[2];
+							if (status <= 128)
+							{
+								if (status == 0)
+								{
+									Log.DPC("Записано " + byteCount.ToString() + " байт");
+									MessageBox.Show("Записано " + byteCount.ToString() + " байт");
+								}
+								else if (status == 128)
+								{
+									Log.DPC("Ошибка спецификации команды " + this.logstr);
+									MessageBox.Show("Ошибка спецификации команды\n " + this.logstr);
+								}
+							}
+							else
+							{
+								switch (status)
+								{
+								case 241:
+									Log.DPC("считыватель неработоспособен");
+									MessageBox.Show("считыватель неработоспособен");
+									break;
+								case 242:
+									Log.DPC("БСК не найдена");
+									MessageBox.Show("БСК не найдена");
+									break;
+								case 243:
+									Log.DPC("найдена неспецифицированная БСК");
+									MessageBox.Show("найдена неспецифицированная БСК");
+									break;
+								case 244:
+									Log.DPC("найдено более одной БСК ");
+									MessageBox.Show("найдено более одной БСК ");
+									break;
+								case 245:
+									Log.DPC("Ошибка доступа ");
+									MessageBox.Show("Ошибка доступа");
+									break;
+								default:
+									if (status == 247)
+									{
+										Log.DPC("Ошибка записи ");
+										MessageBox.Show("Ошибка записи");
+									}
+									break;
+								}
+							}
+						}
+					}
+				}
+			}
+		}
+
+		private void checkBoxRdFile_Checked(object sender, RoutedEventArgs e)
+		{
+			SaveFileDialog saveFileDialog = new SaveFileDialog();
+			bool? dialogResult = saveFileDialog.ShowDialog();
+			bool accepted = dialogResult.GetValueOrDefault() && dialogResult != null;
+			if (accepted)
+			{
+				this.rdFileName = saveFileDialog.FileName;
+			}
+			else
+			{
+				this.checkBoxRdFile.IsChecked = new bool?(false);
+			}
+		}
+
+		private void checkBoxWdFile_Checked(object sender, RoutedEventArgs e)
+		{
+			this.openFileDialog1.InitialDirectory = Window1.workParth;
+			this.wdFileName = "";
+			this.openFileDialog1.FileName = "";
+			bool? dialogResult = this.openFileDialog1.ShowDialog();
+			bool accepted = dialogResult.GetValueOrDefault() && dialogResult != null;
+			if (accepted)
+			{
+				try
+				{
+					this.wdFileName = this.openFileDialog1.FileName;
+				}
+				catch (Exception ex)
+				{
+					MessageBox.Show("Error: Could not read file from disk. Original error: " + ex.Message);
+					this.checkBoxWdFile.IsChecked = new bool?(false);
+				}
+			}
+			else
+			{
+				this.checkBoxWdFile.IsChecked = new bool?(false);
+			}
+		}
+
+		private void checkBoxWd_Checked(object sender, RoutedEventArgs e)
+		{
+			this.comboBoxWdFrom.Text = "";
+		}
+
+		private void checkBoxRd_Checked(object sender, RoutedEventArgs e)
+		{
+			this.comboBoxRDFrom.Text = this.AdrFrom;
+			this.comboBoxRDTo.Text = this.AdrTo;
+		}
+
+		private void buttonWdE2_Click(object sender, RoutedEventArgs e)
+		{
+			bool portClosed = !Bpu.Sp.IsOpen;
+			if (portClosed)
+			{
+				MessageBox.Show("ПОРТ ЗАКРЫТ");
+			}
+			else
+			{
+				bool fieldsEmpty = this.comboBoxKeyVal.Text == "" || this.comboBoxKeyType.Text == "";
+				if (fieldsEmpty)
+				{
+					MessageBox.Show("Поле типа или значения ключа не заполнено");
+				}
+				else
+				{
+					bool plainType = this.comboBoxKeyType.Text == "A" || this.comboBoxKeyType.Text == "B";
+					if (plainType)
+					{
+						this.comboBoxKeyType.Text = "E" + this.comboBoxKeyType.Text;
+					}
+					byte[] command = new byte[]
+					{
+						27,
+						24
+					};
+					string key = this.comboBoxKeyVal.Text;
+					bool badLength = key == "" || key.Length != 6;
+					if (badLength)
+					{
+						MessageBox.Show("Длина ключа должна быть = 6 ");
+					}
+					else
+					{
+						Bpu.f_waitSt = true;
+						bool transportKey = key.Contains("FFFF");
+						if (transportKey)
+						{
+							Bpu.Sp.Write(command, 0, 2);
+							Bpu.Sp.Write(this.comboBoxKeyType.Text);
+							Bpu.Sp.Write(this.trans_key, 0, 6);
+							this.logstr = "Запись ключа  1B 18 " + this.comboBoxKeyType.Text + "FFFFFF";
+							Log.DPC(this.logstr);
+						}
+						else
+						{
+							key = this.comboBoxKeyType.Text + key;
+							Bpu.Sp.Write(command, 0, 2);
+							Bpu.Sp.Write(key);
+							this.logstr = "Запись ключа  1B 18 " + key;
+							Log.DPC(this.logstr);
+						}
+						bool noAnswer = !this.WaitAnswer(10);
+						if (noAnswer)
+						{
+							Log.DPC("ПРИНТЕР НЕ ОТВЕЧАЕТ");
+							MessageBox.Show("ПРИНТЕР НЕ ОТВЕЧАЕТ");
+						}
+						else
+						{
+							TextBox textBox = this.textBox1;
+							textBox.Text = textBox.Text + '\n' + Bpu.InpStrHex;
+							int status = Bpu.InpBuf[2];
+							if (status != 0)
+							{
+								if (status != 128)
+								{
+									if (status == 241)
+									{
+										Log.DPC("считыватель неработоспособен");
+										MessageBox.Show("считыватель неработоспособен");
+									}
+								}
+								else
+								{
+									Log.DPC("Ошибка спецификации команды " + this.logstr);
+									MessageBox.Show("Ошибка спецификации команды\n " + this.logstr);
+								}
+							}
+							else
+							{
+								Log.DPC("Ключ записан");
+								MessageBox.Show("Ключ записан");
+							}
+						}
+					}
+				}
+			}
+		}
+
+		private void buttonKeySet_Click(object sender, RoutedEventArgs e)
+		{
+			bool portClosed = !Bpu.Sp.IsOpen;
+			if (portClosed)
+			{
+				MessageBox.Show("ПОРТ ЗАКРЫТ");
+			}
+			else
+			{
+				bool typeEmpty = this.comboBoxKeyType.Text == "";
+				if (typeEmpty)
+				{
+					MessageBox.Show("Поле типа ключа не заполнено");
+				}
+				else
+				{
+					byte[] command = new byte[]
+					{
+						27,
+						21
+					};
+					string key = "";
+					bool plainType = this.comboBoxKeyType.Text == "A" || this.comboBoxKeyType.Text == "B";
+					if (plainType)
+					{
+						bool valueEmpty = this.comboBoxKeyVal.Text == "";
+						if (valueEmpty)
+						{
+							MessageBox.Show("Поле значения ключа не заполнено");
+							return;
+						}
+						key = this.comboBoxKeyVal.Text;
+						bool badLength = key.Length != 6;
+						if (badLength)
+						{
+							MessageBox.Show("Длина ключа должна быть = 6");
+							return;
+						}
+						bool known = false;
+						foreach (string saved in this.saveKeys)
+						{
+							bool same = saved == key;
+							if (same)
+							{
+								known = true;
+							}
+						}
+						bool isNew = !known;
+						if (isNew)
+						{
+							this.comboBoxKeyVal.Items.Add(key);
+							Array.Resize<string>(ref this.saveKeys, this.saveKeys.Length + 1);
+							this.saveKeys[this.saveKeys.Length - 1] = key;
+							File.WriteAllLines(Window1.workParth + "keys.txt", this.saveKeys);
+						}
+					}
+					Bpu.f_waitSt = true;
+					key = this.comboBoxKeyType.Text + key;
+					bool transportKey = key.Contains("FFFF");
+					if (transportKey)
+					{
+						Bpu.Sp.Write(command, 0, 2);
+						Bpu.Sp.Write(this.comboBoxKeyType.Text);
+						Bpu.Sp.Write(this.trans_key, 0, 6);
+						this.logstr = "Установка ключа  1B 15 " + this.comboBoxKeyType.Text + "FFFFFF";
+						Log.DPC(this.logstr);
+					}
+					else
+					{
+						Bpu.Sp.Write(command, 0, 2);
+						Bpu.Sp.Write(key);
+						this.logstr = "Установка ключа  1B 15 " + key;
+						Log.DPC(this.logstr);
+					}
+					bool noAnswer = !this.WaitAnswer(10);
+					if (noAnswer)
+					{
+						Log.DPC("ПРИНТЕР НЕ ОТВЕЧАЕТ");
+						MessageBox.Show("ПРИНТЕР НЕ ОТВЕЧАЕТ");
+					}
+					else
+					{
+						TextBox textBox = this.textBox1;
+						textBox.Text = textBox.Text + '\n' + Bpu.InpStrHex;
+						int status = Bpu.InpBuf[2];
+						if (status != 0)
+						{
+							if (status != 1)
+							{
+								if (status != 128)
+								{
+									if (status == 241)
+									{
+										Log.DPC("считыватель неработоспособен");
+										MessageBox.Show("считыватель неработоспособен");
+									}
+								}
+								else
+								{
+									Log.DPC("Ошибка спецификации команды " + this.logstr);
+									MessageBox.Show("Ошибка спецификации команды\n " + this.logstr);
+								}
+							}
+							else
+							{
+								Log.DPC("Ключ в памяти отсутствует ");
+								MessageBox.Show("Ключ в памяти отсутствует");
+							}
+						}
+						else
+						{
+							key = Bpu.InpStr;
+							Log.DPC("Ключ установлен");
+							MessageBox.Show("Ключ установлен");
+							bool transportAnswer = Bpu.InpBuf[3] == 255;
+							if (transportAnswer)
+							{
+								key = "FFFFFF";
+							}
+							else
+							{
+								this.comboBoxKeyVal.Text = key;
+							}
+						}
+					}
+				}
+			}
+		}
+
+		private void Window_Closed(object sender, EventArgs e)
+		{
+			Bpu.f_rfidMode = false;
+		}
+
+		private void checkBoxLock_Checked(object sender, RoutedEventArgs e)
+		{
+		}
+
+		private void comboBoxRDFrom_DropDownClosed(object sender, EventArgs e)
+		{
+		}
+
+		private void comboBoxRDTo_DropDownClosed(object sender, EventArgs e)
+		{
+		}
+
+		private void groupBoxRd_MouseEnter(object sender, MouseEventArgs e)
+		{
+			this.textBlock2.Text = "ЧТЕНИЕ ПРОИЗВОДИТСЯ НАЧИНАЯ С БЛОКА №0 НАЧАЛЬНОГО СЕКТОРА БСК \n ЛИБО ДО КОНЦА БЛОКА №2 КОНЕЧНОГО СЕКТОРА БСК, ЛИБО ДО СИМВОЛА 0х03 (ETX)";
+		}
+
+		private void groupBoxRd_MouseLeave(object sender, MouseEventArgs e)
+		{
+			this.textBlock2.Text = "";
+		}
+
+		private void button1_Click_1(object sender, RoutedEventArgs e)
+		{
+			bool portClosed = !Bpu.Sp.IsOpen;
+			if (portClosed)
+			{
+				MessageBox.Show("ПОРТ ЗАКРЫТ");
+			}
+			else
+			{
+				Log.DPC(" Чтение ТТ 1B 16 35");
+				Bpu.f_waitSt = true;
+				byte[] command = new byte[]
+				{
+					27,
+					22,
+					53
+				};
+				Bpu.Sp.Write(command, 0, 3);
+				bool noAnswer = !this.WaitAnswer(10);
+				if (noAnswer)
+				{
+					Log.DPC("ПРИНТЕР НЕ ОТВЕЧАЕТ");
+					MessageBox.Show("ПРИНТЕР НЕ ОТВЕЧАЕТ");
+				}
+				else
+				{
+					this.BufByte = new byte[Bpu.BufByte.Length];
+					this.InpBuf = new int[Bpu.InpBuf.Length];
+					Array.Copy(Bpu.BufByte, this.BufByte, Bpu.BufByte.Length);
+					Array.Copy(Bpu.InpBuf, this.InpBuf, Bpu.InpBuf.Length);
+					this.InpStr = Bpu.InpStr;
+					this.InpStrHex = Bpu.InpStrHex;
+					TextBox textBox = this.textBox1;
+					textBox.Text = textBox.Text + '\n' + this.InpStrHex;
+					int status = Bpu.InpBuf[2];
+					if (status <= 128)
+					{
+						if (status == 0)
+						{
+							MessageBox.Show("Прочитано " + (this.BufByte.Length - 5).ToString() + " Байт");
+							Log.DPC("Прочитано " + this.BufByte.Length.ToString() + " Байт");
+							bool? toFile = this.checkBoxRdFile.IsChecked;
+							if (toFile.GetValueOrDefault() && toFile != null)
+							{
+								byte[] data = new byte[this.BufByte.Length - 3];
+								Array.Copy(this.BufByte, 3, data, 0, this.BufByte.Length - 3);
+								File.WriteAllBytes(this.rdFileName, data);
+							}
+						}
+						else if (status == 128)
+						{
+							Log.DPC("Ошибка спецификации команды " + this.logstr);
+							MessageBox.Show("Ошибка спецификации команды\n " + this.logstr);
+						}
+					}
+					else if (status != 241)
+					{
+						switch (status)
+						{
+						case 242:
+							Log.DPC("БСК не найдена");
+							MessageBox.Show("БСК не найдена");
+							break;
+						case 243:
+							Log.DPC("найдена неспецифицированная БСК");
+							MessageBox.Show("найдена неспецифицированная БСК");
+							break;
+						case 244:
+							Log.DPC("найдено более одной БСК ");
+							MessageBox.Show("найдено более одной БСК ");
+							break;
+						case 245:
+							Log.DPC("Ошибка доступа ");
+							MessageBox.Show("Ошибка доступа");
+							break;
+						case 246:
+							Log.DPC("Ошибка чтения ");
+							MessageBox.Show("Ошибка чтения");
+							break;
+						}
+					}
+					else
+					{
+						Log.DPC("считыватель неработоспособен");
+						MessageBox.Show("считыватель неработоспособен");
+					}
+				}
+			}
+		}
+
+		private void groupBoxWd_MouseEnter(object sender, MouseEventArgs e)
+		{
+			this.textBlock2.Text = "ЗАПИСЬ ПРОИЗВОДИТСЯ НАЧИНАЯ С БЛОКА №0 НАЧАЛЬНОГО СЕКТОРА БСК \n При установке защиты используются ключи 'EА' и 'EВ' из памяти БПУ ";
+		}
+
+		private void groupBoxWd_MouseLeave(object sender, MouseEventArgs e)
+		{
+			this.textBlock2.Text = "";
+		}
+
+		private void groupBoxKeys_MouseEnter(object sender, MouseEventArgs e)
+		{
+			this.textBlock2.Text = "Для аутентификации выбрать тип ключа и его значение, затем нажать <Установить ключ>.\nКлючи сохраняются в памяти БПУ для аутентификации и для установки защиты. Для сохранения выбрать соответствующий тип, его значение, затем нажать <Записать в память БПУ>. Далее их можно загрузить, выбрав тип 'ЕА' или 'ЕВ'  ";
+		}
+
+		private void groupBoxKeys_MouseLeave(object sender, MouseEventArgs e)
+		{
+			this.textBlock2.Text = "";
+		}
+
+		private void comboBoxKeyType_DropDownClosed(object sender, EventArgs e)
+		{
+			bool notPlainType = this.comboBoxKeyType.Text != "A" && this.comboBoxKeyType.Text != "B";
+			if (notPlainType)
+			{
+				this.comboBoxKeyVal.Text = "";
+			}
+			bool transportType = this.comboBoxKeyType.Text == "T";
+			if (transportType)
+			{
+				this.comboBoxKeyVal.IsEnabled = false;
+			}
+			else
+			{
+				this.comboBoxKeyVal.IsEnabled = true;
+			}
+		}
+
+		private void FindeRFID()
+		{
+			this.f_mfound = true;
+			this.butRD.IsEnabled = false;
+			this.textBoxUid.Text = "";
+			this.textBoxType.Text = "";
+			bool portClosed = !Bpu.Sp.IsOpen;
+			if (portClosed)
+			{
+				MessageBox.Show("ПОРТ ЗАКРЫТ");
+			}
+			else
+			{
+				Log.DPC("1B 14 -- Поиск БСК");
+				Bpu.f_waitSt = true;
+				Bpu.Sp.Write(this.CmdFindRF, 0, 2);
+				bool noAnswer = !this.WaitAnswer(30);
+				if (noAnswer)
+				{
+					Log.DPC("ПРИНТЕР НЕ ОТВЕЧАЕТ");
+					MessageBox.Show("ПРИНТЕР НЕ ОТВЕЧАЕТ");
+				}
+				else
+				{
+					this.BufByte = new byte[Bpu.BufByte.Length];
+					this.InpBuf = new int[Bpu.InpBuf.Length];
+					this.BufByte = new byte[Bpu.BufByte.Length];
+					this.InpBuf = new int[Bpu.InpBuf.Length];
+					Array.Copy(Bpu.BufByte, this.BufByte, Bpu.BufByte.Length);
+					Array.Copy(Bpu.InpBuf, this.InpBuf, Bpu.InpBuf.Length);
+					this.InpStr = Bpu.InpStr;
+					this.InpStrHex = Bpu.InpStrHex;
+					int status = this.InpBuf[2];
+					if (status != 0)
+					{
+						switch (status)
+						{
+						case 241:
+							Log.DPC("считыватель неработоспособен");
+							MessageBox.Show("считыватель неработоспособен");
+							break;
+						case 242:
+							Log.DPC("БСК не найдена");
+							MessageBox.Show("БСК не найдена");
+							break;
+						case 243:
+							Log.DPC("найдена неспецифицированная БСК");
+							MessageBox.Show("найдена неспецифицированная БСК");
+							break;
+						case 244:
+							Log.DPC("найдено более одной БСК ");
+							MessageBox.Show("найдено более одной БСК ");
+							break;
+						}
+					}
+					else
+					{
+						this.butRD.IsEnabled = true;
+						this.butWd.IsEnabled = true;
+						string typeName = "";
+						switch (this.InpBuf[3])
+						{
+						case 49:
+						{
+							typeName = "MIFARE 1K";
+							MessageBox.Show("НАЙДЕНА БСК \nMIFARE 1K");
+							this.typeRF = 1;
+							this.comboBoxRDFrom.Items.Clear();
+							this.comboBoxRDTo.Items.Clear();
+							this.comboBoxWdFrom.Items.Clear();
+							for (int i = 0; i < 16; i++)
+							{
+								string item = i.ToString();
+								bool oneDigit = item.Length == 1;
+								if (oneDigit)
+								{
+									item = "0" + item;
+								}
+								this.comboBoxRDFrom.Items.Add(item);
+								this.comboBoxRDTo.Items.Add(item);
+								this.comboBoxWdFrom.Items.Add(item);
+							}
+							this.comboBoxRDFrom.Text = "00";
+							this.comboBoxRDTo.Text = "15";
+							this.comboBoxWdFrom.Text = "00";
+							this.maxByteWd = 752;
+							this.AdrFrom = "00";
+							this.AdrTo = "15";
+							this.groupBoxKeys.IsEnabled = true;
+							this.groupBoxRd.IsEnabled = true;
+							this.groupBoxWd.IsEnabled = true;
+							break;
+						}
+						case 50:
+						{
+							typeName = "MIFARE Ultralight";
+							MessageBox.Show("НАЙДЕНА БСК \nMIFARE Ultralight");
+							this.typeRF = 2;
+							this.comboBoxRDFrom.Items.Clear();
+							this.comboBoxRDTo.Items.Clear();
+							this.comboBoxWdFrom.Items.Clear();
+							for (int j = 4; j < 16; j++)
+							{
+								string item = j.ToString();
+								bool oneDigit = item.Length == 1;
+								if (oneDigit)
+								{
+									item = "0" + item;
+								}
+								this.comboBoxRDFrom.Items.Add(item);
+								this.comboBoxRDTo.Items.Add(item);
+								this.comboBoxWdFrom.Items.Add(item);
+							}
+							this.comboBoxRDFrom.Text = "04";
+							this.comboBoxRDTo.Text = "15";
+							this.comboBoxWdFrom.Text = "04";
+							this.maxByteWd = 48;
+							this.AdrFrom = "04";
+							this.AdrTo = "15";
+							this.groupBoxKeys.IsEnabled = false;
+							this.groupBoxRd.IsEnabled = true;
+							this.groupBoxWd.IsEnabled = true;
+							break;
+						}
+						case 52:
+						{
+							typeName = "MIFARE 4K";
+							MessageBox.Show("НАЙДЕНА БСК \nMIFARE 4K ");
+							this.typeRF = 4;
+							this.groupBoxKeys.Visibility = Visibility.Visible;
+							this.comboBoxRDFrom.Items.Clear();
+							this.comboBoxRDTo.Items.Clear();
+							this.comboBoxWdFrom.Items.Clear();
+							for (int k = 0; k < 40; k++)
+							{
+								string item = k.ToString();
+								bool oneDigit = item.Length == 1;
+								if (oneDigit)
+								{
+									item = "0" + item;
+								}
+								this.comboBoxRDFrom.Items.Add(item);
+								this.comboBoxRDTo.Items.Add(item);
+								this.comboBoxWdFrom.Items.Add(item);
+							}
+							this.comboBoxRDFrom.Text = "00";
+							this.comboBoxRDTo.Text = "39";
+							this.comboBoxWdFrom.Text = "00";
+							this.maxByteWd = 752;
+							this.AdrFrom = "00";
+							this.AdrTo = "39";
+							this.groupBoxKeys.IsEnabled = true;
+							this.groupBoxRd.IsEnabled = true;
+							this.groupBoxWd.IsEnabled = true;
+							break;
+						}
+						}
+						this.textBoxType.Text = typeName;
+						Log.DPC(typeName);
+						string uid = this.InpStrHex.Remove(0, 12);
+						this.textBoxUid.Text = uid;
+					}
+				}
+			}
+		}
+
+		private void button4_Click_1(object sender, RoutedEventArgs e)
+		{
+			this.textBoxWd.Text = "";
+		}
+
+		private string convToStrX2(byte[] ConvBuf)
+		{
+			string result = "";
+			int i = 0;
+			while (i <= ConvBuf.Length - 1)
+			{
+				result = result + " " + ConvBuf[i].ToString("X2");
+				i++;
+			}
+			return result;
+		}
+
+		private Encoding win1251 = Encoding.GetEncoding("windows-1251");
+
+		public static string workParth = "C:\\IXVEMEX_RF\\";
+
+		private DispatcherTimer timer3 = new DispatcherTimer();
+
+		public static string SPN;
+
+		public static string SPB;
+
+		private int typeRF;
+
+		private int maxByteWd;
+
+		private int maxByteRd;
+
+		private int[] InpBuf;
+
+		private byte[] BufByte;
+
+		private string InpStrHex;
+
+		private string InpStr;
+
+		private string logstr = "";
+
+		private byte[] trans_key = new byte[]
+		{
+			byte.MaxValue,
+			byte.MaxValue,
+			byte.MaxValue,
+			byte.MaxValue,
+			byte.MaxValue,
+			byte.MaxValue
+		};
+
+		private string rdFileName = "";
+
+		private string wdFileName = "";
+
+		private string Zstr = "0";
+
+		private OpenFileDialog openFileDialog1 = new OpenFileDialog();
+
+		private string AdrFrom;
+
+		private string AdrTo;
+
+		private string[] saveKeys;
+
+		private byte[] CmdFindRF = new byte[]
+		{
+			27,
+			20
+		};
+
+		private byte[] CmdRdSt = new byte[]
+		{
+			27,
+			18
+		};
+
+		private byte[] CmdFindPort = new byte[]
+		{
+			27,
+			22,
+			126
+		};
+
+		private byte[] CmdProp = new byte[]
+		{
+			27,
+			22,
+			125
+		};
+
+		private byte[,] sectorsByte = new byte[16, 48];
+
+		private string[] sectorsStr = new string[40];
+
+		private bool f_mfound;
+	}
+}
