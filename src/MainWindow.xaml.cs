@@ -278,7 +278,7 @@ namespace ZenmeVex
 
         private void butTerm_Click(object sender, RoutedEventArgs e)
         {
-            FormTerm ft = new FormTerm();
+            WinTerminal ft = new WinTerminal();
             this.Hide();
             ft.ShowDialog();
             ft.Close();

@@ -1,5 +1,7 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
+using System.IO;
 using System.IO.Ports;
 using System.Windows;
 using System.Windows.Controls;
@@ -22,9 +24,16 @@ namespace ZenmeVex
         string HeadStr = "Str:";
 
         String[] History;
+
+        /* Текстовое поле редактируемого comboBox1 - в нем курсор */
+        TextBox EditBox { get { return (TextBox)comboBox1.Template.FindName("PART_EditableTextBox", comboBox1); } }
+
         public WinTerminal()
         {
             InitializeComponent();
+            History = new String[0];
+            if (File.Exists(MainWindow.workParth + NameFileHistory)) History = File.ReadAllLines(MainWindow.workParth + NameFileHistory);
+            foreach (String s in History) comboBox1.Items.Add(s);
         }
 
         private void ComboBox_KeyDown_1(object sender, KeyEventArgs e)
@@ -32,7 +41,7 @@ namespace ZenmeVex
             if (checkBoxHex.IsChecked == false) return;
             if (e.Key == Key.Back)
             {
-                if (comboBox1.SelectedIndex == 0) return;
+                if (EditBox.CaretIndex == 0) return;
                 if (cntkey != 0)
                 {
                     cntkey--;
@@ -51,8 +60,11 @@ namespace ZenmeVex
             }
             else
             {
+                /* только символы 0-9, A-F */
+                if (!((e.Key >= Key.D0 && e.Key <= Key.D9) || (e.Key >= Key.NumPad0 && e.Key <= Key.NumPad9) || (e.Key >= Key.A && e.Key <= Key.F))) return;
+                String keyStr = e.Key.ToString();
                 cntkey++;
-                tbsrt = tbsrt.Insert(tbcurpos, e.Key.ToString());
+                tbsrt = tbsrt.Insert(tbcurpos, keyStr.Substring(keyStr.Length - 1));
                 tbcurpos++; ;
                 if (cntkey == 2)
                 {
@@ -70,13 +82,13 @@ namespace ZenmeVex
             if (checkBoxHex.IsChecked == false) return;
             if (e.Key == Key.Left || e.Key == Key.Right)
             {
-                tbcurpos = comboBox1.SelectedIndex;
+                tbcurpos = EditBox.CaretIndex;
                 cntkey = tbcurpos % 3;
                 textBox2.Text = tbcurpos.ToString() + "  " + cntkey.ToString();
                 tbrefresh();
 
                 comboBox1.Text = tbsrt;
-                comboBox1.SelectedIndex = tbcurpos;
+                EditBox.CaretIndex = tbcurpos;
 
                 return;
             }
@@ -96,13 +108,13 @@ namespace ZenmeVex
                 }
 
                 comboBox1.Text = tbsrt;
-                comboBox1.SelectedIndex = tbcurpos;
+                EditBox.CaretIndex = tbcurpos;
                 textBox2.Text = tbcurpos.ToString() + "  " + cntkey.ToString();
                 return ; 
             }
 
             comboBox1.Text = tbsrt;
-            comboBox1.SelectedIndex = tbcurpos;
+            EditBox.CaretIndex = tbcurpos;
             textBox2.Text = tbcurpos.ToString() + "  " + cntkey.ToString();
            
         }
@@ -137,7 +149,60 @@ namespace ZenmeVex
 
         private void butSend_Click(object sender, RoutedEventArgs e)
         {
+            String str = comboBox1.Text;
+            if (str == "") return;
 
+            bool hex = (checkBoxHex.IsChecked == true);
+            if (str.StartsWith(HeadHex)) { hex = true; str = str.Remove(0, HeadHex.Length); }
+            else if (str.StartsWith(HeadStr)) { hex = false; str = str.Remove(0, HeadStr.Length); }
+
+            if (hex)
+            {
+                /* байты - по две hex цифры через пробел */
+                String[] hexBytes = str.Split(new char[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
+                Byte[] txBuf = new Byte[hexBytes.Length];
+                for (int i = 0; i < hexBytes.Length; i++)
+                {
+                    if (hexBytes[i].Length != 2 || !Byte.TryParse(hexBytes[i], NumberStyles.HexNumber, null, out txBuf[i]))
+                    {
+                        MessageBox.Show("Имеется значение неверного формата");
+                        return;
+                    }
+                }
+                Bpu.byteBufSend(txBuf);
+            }
+            else Bpu.StrWrite(str);
+
+            String line = (hex ? HeadHex : HeadStr) + str;
+            if (Array.IndexOf(History, line) < 0)
+            {
+                Array.Resize(ref History, History.Length + 1);
+                History[History.Length - 1] = line;
+                comboBox1.Items.Add(line);
+                File.WriteAllLines(MainWindow.workParth + NameFileHistory, History);
+            }
+
+            if (!WaitAnswer(5))
+            {
+                Log.DPC("ПРИНТЕР НЕ ОТВЕЧАЕТ");
+                MessageBox.Show("ПРИНТЕР НЕ ОТВЕЧАЕТ");
+                return;
+            }
+
+            textBoxIn.Text = textBoxIn.Text + "SEND: " + line + "\nRECEIVE: " + Bpu.InpStrHex + "\n" + Bpu.InpStr + "\n";
+            textBoxIn.ScrollToEnd();
+        }
+
+        private bool WaitAnswer(int secunds)
+        {
+            if (secunds == 0) return false;
+            while (Bpu.f_waitSt)
+            {
+                System.Threading.Thread.Sleep(1000);
+                secunds--;
+                if (secunds == 0) return false;
+            }
+            return true;
         }
 
     }

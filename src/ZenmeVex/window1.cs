@@ -433,12 +433,12 @@ namespace ZenmeVex
 							"' '",
 							this.Zstr,
 							"' '",
-							this.AdrFrom,
+							this.comboBoxWdFrom.Text,
 							"'"
 						});
 						Bpu.f_waitSt = true;
 						Bpu.Sp.Write(command, 0, 2);
-						Bpu.Sp.Write(cardType + this.Zstr + this.AdrFrom);
+						Bpu.Sp.Write(cardType + this.Zstr + this.comboBoxWdFrom.Text);
 						byte[] etx = new byte[]
 						{
 							3
@@ -1115,6 +1115,26 @@ namespace ZenmeVex
 				i++;
 			}
 			return result;
+		}
+
+		private void logToAscii(string sectorStr)
+		{
+			string[] blocks = sectorStr.Split(new char[] { '\n' }, StringSplitOptions.RemoveEmptyEntries);
+			for (int i = 0; i < blocks.Length; i++)
+			{
+				string[] hexBytes = blocks[i].Split(new char[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
+				byte[] block = new byte[hexBytes.Length];
+				for (int j = 0; j < hexBytes.Length; j++)
+				{
+					block[j] = Convert.ToByte(hexBytes[j], 16);
+					bool control = block[j] < 32;
+					if (control)
+					{
+						block[j] = 46;
+					}
+				}
+				this.textBox1.Text = this.textBox1.Text + blocks[i].Trim() + "  " + this.win1251.GetString(block) + "\n";
+			}
 		}
 
 		private Encoding win1251 = Encoding.GetEncoding("windows-1251");
