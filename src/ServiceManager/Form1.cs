@@ -2,6 +2,7 @@ using System;
 using System.Drawing;
 using System.Drawing.Imaging;
 using System.IO;
+using System.Runtime.InteropServices;
 using System.Windows.Forms;
 
 namespace ZenmeVex
@@ -74,9 +75,20 @@ namespace ZenmeVex
 
         private void butSave_Click(object sender, EventArgs e)
         {
-            using (Bitmap scaled = new Bitmap(img, (int)numWidth.Value, (int)numHeight.Value))
-            using (Bitmap mono = scaled.Clone(new Rectangle(0, 0, scaled.Width, scaled.Height), PixelFormat.Format1bppIndexed))
+            int w = (int)numWidth.Value;
+            int h = (int)numHeight.Value;
+            using (Bitmap scaled = new Bitmap(img, w, h))
+            using (Bitmap mono = new Bitmap(w, h, PixelFormat.Format1bppIndexed))
             {
+                // палитра: 0 - черный, 1 - белый; светлые точки ставят бит в 1
+                BitmapData data = mono.LockBits(new Rectangle(0, 0, w, h), ImageLockMode.WriteOnly, PixelFormat.Format1bppIndexed);
+                byte[] bits = new byte[data.Stride * h];
+                for (int y = 0; y < h; y++)
+                    for (int x = 0; x < w; x++)
+                        if (scaled.GetPixel(x, y).GetBrightness() >= 0.5f)
+                            bits[y * data.Stride + x / 8] |= (byte)(0x80 >> (x % 8));
+                Marshal.Copy(bits, 0, data.Scan0, bits.Length);
+                mono.UnlockBits(data);
                 mono.Save(WinImg.workParth + "saveimg.bmp", ImageFormat.Bmp);
             }
             WinImg.f_OK = true;
