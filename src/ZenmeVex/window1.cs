@@ -171,6 +171,7 @@ namespace ZenmeVex
 					{
 						this.AdrTo = this.AdrFrom;
 						this.comboBoxRDTo.Text = this.AdrFrom;
+						sectorTo = sectorFrom;
 					}
 					int bufferSize = 0;
 					for (int i = sectorFrom; i < sectorTo + 1; i++)
