@@ -149,7 +149,7 @@ namespace ZenmeVex
             String HexStr = "";
             System.Threading.Thread.Sleep(500);
 
-            
+            if (!Sp.IsOpen) return;
             int nm = Sp.BytesToRead;
 
             InpBuf = new int[nm];

@@ -30,9 +30,9 @@ namespace ZenmeVex
             dtt = dtt.AddDays(-30);
             string DtToRemove = MainWindow.workParth + dtt.ToString("yyyyMMdd");
             DtToRemove += ".log";
-            if (File.Exists(DtToRemove))
+            foreach (string fileLog in Directory.GetFiles(MainWindow.workParth, "*.log"))
             {
-                File.Delete(DtToRemove);
+                if (String.CompareOrdinal(fileLog, DtToRemove) <= 0) File.Delete(fileLog);
             }
 
         }
@@ -58,9 +58,9 @@ namespace ZenmeVex
             dtt = dtt.AddDays(-30);
             string DtToRemove = MainWindow.workParth + dtt.ToString("yyyyMMdd");
             DtToRemove += ".log";
-            if (File.Exists(DtToRemove))
+            foreach (string fileLog in Directory.GetFiles(MainWindow.workParth, "*.log"))
             {
-                File.Delete(DtToRemove);
+                if (String.CompareOrdinal(fileLog, DtToRemove) <= 0) File.Delete(fileLog);
             }
 
         }

@@ -191,7 +191,7 @@ namespace ZenmeVex
                 secunds--;
                 if (secunds == 0)
                 {
-                    return false;
+                    return !Bpu.f_waitSt;
                 }
             }
             return true;

@@ -143,7 +143,7 @@ namespace ZenmeVex
 
             tbsrt = new string(sim);
 
-            if (sim[sim.Length - 1] != ' ') tbsrt += " ";
+            if (sim.Length != 0 && sim[sim.Length - 1] != ' ') tbsrt += " ";
           
         }
 
@@ -200,7 +200,7 @@ namespace ZenmeVex
             {
                 System.Threading.Thread.Sleep(1000);
                 secunds--;
-                if (secunds == 0) return false;
+                if (secunds == 0) return !Bpu.f_waitSt;
             }
             return true;
         }

@@ -198,13 +198,15 @@ namespace ZenmeVex
                 Thread.Sleep(1000);
                 secunds--;
                 if (secunds == 0)
-                    return false;
+                    return Bpu.f_waitSt == false;
             }
             return true;
         }
 
         private void sendImage()
         {
+            if (bgw.IsBusy)
+                return;
             if (comboBox1.SelectedIndex < 0)
             {
                 MessageBox.Show("Необходимо сначала выбрать номер файла в списке", "Внимание");
@@ -299,6 +301,7 @@ namespace ZenmeVex
      
         private void Window_Closed(object sender, EventArgs e)
         {           
+            timer3.Stop();
             Bpu.Sp.WriteTimeout = 500;
             Bpu.waitRx = 200;
         }
@@ -390,7 +393,16 @@ namespace ZenmeVex
                 MessageBox.Show("Имя файла не задано");
                 return;
             }
-            byte[] sss = File.ReadAllBytes(fileToLoad);
+            byte[] sss;
+            try
+            {
+                sss = File.ReadAllBytes(fileToLoad);
+            }
+            catch (System.Exception ex)
+            {
+                System.Windows.MessageBox.Show("Error: Could not read file from disk. Original error: " + ex.Message);
+                return;
+            }
             if (sss[0] != 0x42 || sss[1] != 0x4d)
             {
                 MessageBox.Show("Неверный тип файла \n Должен быть монохромный BMP");
@@ -463,6 +475,7 @@ namespace ZenmeVex
                     Bpu.f_waitSt = true;
                     Log.DPC("Send Image to BPU");
                     Bpu.Sp.Write(FullImage, 0, FullImage.Length);
+                    e.Result = WaitAnswer(30);
                     break;
                 case 2:
                    ConnectPrn();
@@ -483,14 +496,15 @@ namespace ZenmeVex
             butexit.Visibility = Visibility.Visible;
             if (typeWork == 1)
             {
-                if (WaitAnswer(30) == false)
+                if (e.Error != null || (bool)e.Result == false)
                 {
                     this.Cursor = Cursors.Arrow;
                     progressBar1.Visibility = Visibility.Hidden;
                     textBlock1.Visibility = Visibility.Hidden;
                     f_displErr = false;
-                    Log.DPC("ПРИНТЕР НЕ ОТВЕЧАЕТ");
-                    MessageBox.Show("ПРИНТЕР НЕ ОТВЕЧАЕТ", "Внимание!");
+                    string err = (e.Error != null) ? e.Error.Message : "ПРИНТЕР НЕ ОТВЕЧАЕТ";
+                    Log.DPC(err);
+                    MessageBox.Show(err, "Внимание!");
                     return;
                 }
                 string ans = Bpu.InpStr;
@@ -575,7 +589,16 @@ namespace ZenmeVex
                     return false;
                 }
             }
-            byte[] sss = File.ReadAllBytes(FileName);
+            byte[] sss;
+            try
+            {
+                sss = File.ReadAllBytes(FileName);
+            }
+            catch (System.Exception ex)
+            {
+                System.Windows.MessageBox.Show("Error: Could not read file from disk. Original error: " + ex.Message);
+                return false;
+            }
             if (sss[0] != 0x42 || sss[1] != 0x4d || sss[28] != 1)
             {
                 MessageBox.Show("Неверный тип файла \n Должен быть монохромный BMP");
@@ -660,8 +683,8 @@ namespace ZenmeVex
             {
                 Log.DPC("ПРИНТЕР ОТВЕТИЛ НЕ ТЕМ СТАТУСОМ");
             }
-            Bpu.Sp.Write("0");
             Bpu.f_waitSt = true;
+            Bpu.Sp.Write("0");
             if (WaitAnswer(5) == false)
             {
                 Log.DPC("ПРИНТЕР НЕ ОТВЕЧАЕТ (break=0)");

@@ -191,7 +191,7 @@ namespace ZenmeVex
                 secunds--;
                 if (secunds == 0)
                 {
-                    return false;
+                    return !Bpu.f_waitSt;
                 }
             }
             return true;
@@ -200,6 +200,10 @@ namespace ZenmeVex
         //задание номера картинки
         private void button1_Click(object sender, RoutedEventArgs e)
         {
+            if (bgw.IsBusy)
+            {// идет передача
+                return;
+            }
             if (comboBox1.SelectedIndex < 0)
             {
                 MessageBox.Show("Необходимо сначала выбрать номер файла в списке", "Внимание");
@@ -253,7 +257,7 @@ namespace ZenmeVex
 
             // Преобразуем строку в массив байтов с учетом кодировки 
 
-            byte[] len = ascii.GetBytes(fileImag);
+            byte[] len = ascii.GetBytes(Path.GetFileName(fileImag));
             foreach (byte b in len)
             {
                 if (b >= 128)
@@ -276,6 +280,7 @@ namespace ZenmeVex
 
         private void Window_Closed(object sender, EventArgs e)
         {
+            timer3.Stop();
             Bpu.Sp.WriteTimeout = 500;
             Bpu.waitRx = 200;
         }
@@ -363,7 +368,16 @@ namespace ZenmeVex
                 MessageBox.Show("Имя файла не задано");
                 return;
             }
-            byte[] FullImage = System.IO.File.ReadAllBytes(fileImag);
+            byte[] FullImage;
+            try
+            {
+                FullImage = System.IO.File.ReadAllBytes(fileImag);
+            }
+            catch (Exception ex)
+            {
+                MessageBox.Show("Error: Could not read file from disk. Original error: " + ex.Message);
+                return;
+            }
             if (FullImage[0] != 0x42 || FullImage[1] != 0x4D)
             {
                 MessageBox.Show("Неверный тип файла \n Должен быть монохромный BMP");
@@ -437,6 +451,7 @@ namespace ZenmeVex
                     f_displErr = true;
                     Bpu.f_waitSt = true;
                     Bpu.Sp.Write(FullImage, 0, FullImage.Length);
+                    e.Result = WaitAnswer(30);
                     break;
                 case 2:
                     ConnectPrn();
@@ -469,11 +484,15 @@ namespace ZenmeVex
                 }
                 return;
             }
-            if (!WaitAnswer(30))
+            if (e.Error != null || !(bool)e.Result)
             {
                 this.Cursor = Cursors.Arrow;
-                Log.DPC("ПРИНТЕР НЕ ОТВЕЧАЕТ");
-                MessageBox.Show("ПРИНТЕР НЕ ОТВЕЧАЕТ", "Внимание!");
+                progressBar1.Visibility = Visibility.Hidden;
+                textBlock1.Visibility = Visibility.Hidden;
+                f_displErr = false;
+                string err = (e.Error != null) ? e.Error.Message : "ПРИНТЕР НЕ ОТВЕЧАЕТ";
+                Log.DPC(err);
+                MessageBox.Show(err, "Внимание!");
                 return;
             }
             string anstr = Bpu.InpStr;
@@ -655,8 +674,8 @@ namespace ZenmeVex
             {
                 Log.DPC("ПРИНТЕР ОТВЕТИЛ НЕ ТЕМ СТАТУСОМ");
             }
-            Bpu.Sp.Write("0");
             Bpu.f_waitSt = true;
+            Bpu.Sp.Write("0");
             if (!WaitAnswer(5))
             {
                 Log.DPC("ПРИНТЕР НЕ ОТВЕЧАЕТ (break=0)");

@@ -33,7 +33,12 @@ namespace ZenmeVex
 
         private void butLU_Click(object sender, RoutedEventArgs e)
         {
-            int b = Convert.ToInt32(textBoxL.Text);
+            int b;
+            if (!int.TryParse(textBoxL.Text, out b))
+            {
+                MessageBox.Show("Имеется значение неверного формата");
+                return;
+            }
             b++;
             if (b > 204 || b < 100)
             {
@@ -46,7 +51,12 @@ namespace ZenmeVex
 
         private void butLD_Click(object sender, RoutedEventArgs e)
         {
-            int b = Convert.ToInt32(textBoxL.Text);
+            int b;
+            if (!int.TryParse(textBoxL.Text, out b))
+            {
+                MessageBox.Show("Имеется значение неверного формата");
+                return;
+            }
             b--;
             if (b > 204 || b < 100)
             {
@@ -59,7 +69,12 @@ namespace ZenmeVex
 
         private void butWU_Click(object sender, RoutedEventArgs e)
         {
-            int b = Convert.ToInt32(textBoxW.Text);
+            int b;
+            if (!int.TryParse(textBoxW.Text, out b))
+            {
+                MessageBox.Show("Имеется значение неверного формата");
+                return;
+            }
             b++;
             if (b > 82 || b < 44)
             {
@@ -72,7 +87,12 @@ namespace ZenmeVex
 
         private void butWD_Click(object sender, RoutedEventArgs e)
         {
-            int b = Convert.ToInt32(textBoxW.Text);
+            int b;
+            if (!int.TryParse(textBoxW.Text, out b))
+            {
+                MessageBox.Show("Имеется значение неверного формата");
+                return;
+            }
             b--;
             if (b > 82 || b < 44)
             {
@@ -85,7 +105,12 @@ namespace ZenmeVex
 
         private void butBCPU_Click(object sender, RoutedEventArgs e)
         {
-            int b = Convert.ToInt32(textBoxBCP.Text);
+            int b;
+            if (!int.TryParse(textBoxBCP.Text, out b))
+            {
+                MessageBox.Show("Имеется значение неверного формата");
+                return;
+            }
             b++;
             if (b > 200 || b < 30)
             {
@@ -98,7 +123,12 @@ namespace ZenmeVex
 
         private void butBCPD_Click(object sender, RoutedEventArgs e)
         {
-            int b = Convert.ToInt32(textBoxBCP.Text);
+            int b;
+            if (!int.TryParse(textBoxBCP.Text, out b))
+            {
+                MessageBox.Show("Имеется значение неверного формата");
+                return;
+            }
             b--;
             if (b > 200 || b < 30)
             {
@@ -111,7 +141,12 @@ namespace ZenmeVex
 
         private void butLBU_Click(object sender, RoutedEventArgs e)
         {
-            int b = Convert.ToInt32(textBoxLB.Text);
+            int b;
+            if (!int.TryParse(textBoxLB.Text, out b))
+            {
+                MessageBox.Show("Имеется значение неверного формата");
+                return;
+            }
             b++;
             if (b > 200 || b < 0)
             {
@@ -124,7 +159,12 @@ namespace ZenmeVex
 
         private void butLBD_Click(object sender, RoutedEventArgs e)
         {
-            int b = Convert.ToInt32(textBoxLB.Text);
+            int b;
+            if (!int.TryParse(textBoxLB.Text, out b))
+            {
+                MessageBox.Show("Имеется значение неверного формата");
+                return;
+            }
             b--;
             if (b > 200 || b < 0)
             {
@@ -137,7 +177,12 @@ namespace ZenmeVex
 
         private void butUBU_Click(object sender, RoutedEventArgs e)
         {
-            int b = Convert.ToInt32(textBoxUB.Text);
+            int b;
+            if (!int.TryParse(textBoxUB.Text, out b))
+            {
+                MessageBox.Show("Имеется значение неверного формата");
+                return;
+            }
             b++;
             if (b > 80 || b < 0)
             {
@@ -150,7 +195,12 @@ namespace ZenmeVex
 
         private void butUBD_Click(object sender, RoutedEventArgs e)
         {
-            int b = Convert.ToInt32(textBoxUB.Text);
+            int b;
+            if (!int.TryParse(textBoxUB.Text, out b))
+            {
+                MessageBox.Show("Имеется значение неверного формата");
+                return;
+            }
             b--;
             if (b > 80 || b < 0)
             {
@@ -163,7 +213,12 @@ namespace ZenmeVex
 
         private void butLCLU_Click(object sender, RoutedEventArgs e)
         {
-            int b = Convert.ToInt32(textBoxCL.Text);
+            int b;
+            if (!int.TryParse(textBoxCL.Text, out b))
+            {
+                MessageBox.Show("Имеется значение неверного формата");
+                return;
+            }
             b++;
             if (b > 40 || b < -40)
             {
@@ -176,7 +231,12 @@ namespace ZenmeVex
 
         private void butLCLD_Click(object sender, RoutedEventArgs e)
         {
-            int b = Convert.ToInt32(textBoxCL.Text);
+            int b;
+            if (!int.TryParse(textBoxCL.Text, out b))
+            {
+                MessageBox.Show("Имеется значение неверного формата");
+                return;
+            }
             b--;
             if (b > 40 || b < -40)
             {
@@ -195,7 +255,7 @@ namespace ZenmeVex
             {
                 Thread.Sleep(1000);
                 secunds--;
-                if (secunds == 0) return false;
+                if (secunds == 0) return !Bpu.f_waitSt;
             }
 
             return true;
@@ -287,6 +347,7 @@ namespace ZenmeVex
             S_LB = iS_LB.ToString("D3");
             S_BCP = iS_BCP.ToString("D3");
 
+            if (bgw.IsBusy) return;
             progressBar1.Visibility = Visibility.Visible;
             bgw.RunWorkerAsync();
             pbShow();
@@ -355,6 +416,11 @@ namespace ZenmeVex
             progressBar1.Visibility = Visibility.Hidden;
 
             bgw = (System.ComponentModel.BackgroundWorker)this.FindResource("backgroundWoker");
+        }
+
+        private void Window_Closed(object sender, EventArgs e)
+        {
+            timer3.Stop();
         }
 
         private void timer3_Tick(object sender, EventArgs e)
@@ -444,7 +510,12 @@ namespace ZenmeVex
                 return;
             }
 
-            int b = Convert.ToInt32(textBoxPosBC.Text);
+            int b;
+            if (!int.TryParse(textBoxPosBC.Text, out b))
+            {
+                MessageBox.Show("Имеется значение неверного формата");
+                return;
+            }
             b--;
             if (b > 200 || b < 30)
             {
@@ -471,7 +542,12 @@ namespace ZenmeVex
                 return;
             }
 
-            int b = Convert.ToInt32(textBoxPosBC.Text);
+            int b;
+            if (!int.TryParse(textBoxPosBC.Text, out b))
+            {
+                MessageBox.Show("Имеется значение неверного формата");
+                return;
+            }
             b++;
             if (b > 200 || b < 30)
             {
@@ -520,9 +596,18 @@ namespace ZenmeVex
                 return;
             }
 
-            int b = Convert.ToInt32(textBoxPosBC.Text);
+            int b;
+            if (!int.TryParse(textBoxPosBC.Text, out b))
+            {
+                MessageBox.Show("Имеется значение неверного формата");
+                return;
+            }
             S_BCP = b.ToString("D3");
-            outPar(2, S_BCP);
+            if (!outPar(2, S_BCP))
+            {
+                MessageBox.Show("Имеется неверно записанный параметр\n\n" + errStr);
+                return;
+            }
 
             textBoxBCP.Text = b.ToString();
         }

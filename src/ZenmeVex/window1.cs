@@ -55,8 +55,15 @@ namespace ZenmeVex
 			bool noFile = fileToOpen == "";
 			if (!noFile)
 			{
-				string content = File.ReadAllText(fileToOpen);
-				this.textBox1.Text = this.textBox1.Text + '\n' + content;
+				try
+				{
+					string content = File.ReadAllText(fileToOpen);
+					this.textBox1.Text = this.textBox1.Text + '\n' + content;
+				}
+				catch (Exception ex)
+				{
+					MessageBox.Show("Error: Could not read file from disk. Original error: " + ex.Message);
+				}
 			}
 		}
 
@@ -84,7 +91,7 @@ namespace ZenmeVex
 				bool timedOut = secunds == 0;
 				if (timedOut)
 				{
-					result = false;
+					result = !Bpu.f_waitSt;
 					return result;
 				}
 			}
@@ -173,25 +180,6 @@ namespace ZenmeVex
 						this.comboBoxRDTo.Text = this.AdrFrom;
 						sectorTo = sectorFrom;
 					}
-					int bufferSize = 0;
-					for (int i = sectorFrom; i < sectorTo + 1; i++)
-					{
-						bool smallSector = i < 32;
-						if (smallSector)
-						{
-							bufferSize += 48;
-						}
-						else
-						{
-							bufferSize += 240;
-						}
-					}
-					bool tooLarge = bufferSize > 1000;
-					if (tooLarge)
-					{
-						MessageBox.Show("Превышен лимит объема буфера считывателя\n разбейте на несколько частей");
-						return;
-					}
 				}
 				byte[] command = new byte[]
 				{
@@ -234,6 +222,25 @@ namespace ZenmeVex
 					}
 					cardType = "4";
 					break;
+				}
+				int bufferSize = 0;
+				for (int i = sectorFrom; i < sectorTo + 1; i++)
+				{
+					bool smallSector = i < 32;
+					if (smallSector)
+					{
+						bufferSize += 48;
+					}
+					else
+					{
+						bufferSize += 240;
+					}
+				}
+				bool tooLarge = bufferSize > 1000;
+				if (tooLarge)
+				{
+					MessageBox.Show("Превышен лимит объема буфера считывателя\n разбейте на несколько частей");
+					return;
 				}
 				this.logstr = string.Concat(new string[]
 				{
@@ -293,13 +300,18 @@ namespace ZenmeVex
 								this.textBox1.Text = "";
 								for (int j = sectorFrom; j < sectorTo + 1; j++)
 								{
-									sector = rest.Remove(192);
-									rest = rest.Remove(0, 192);
+									int sectorLen = (j < 32) ? 192 : 768;
+									sector = rest.Remove(sectorLen);
+									rest = rest.Remove(0, sectorLen);
 									this.sectorsStr[j] = sector;
 									this.sectorsStr[j] = this.sectorsStr[j].Insert(48, "\n");
 									this.sectorsStr[j] = this.sectorsStr[j].Insert(97, "\n");
 									this.sectorsStr[j] = this.sectorsStr[j].Insert(146, "\n");
 									this.sectorsStr[j] = this.sectorsStr[j].Insert(195, "\n");
+									for (int k = 4; k < sectorLen / 48; k++)
+									{
+										this.sectorsStr[j] = this.sectorsStr[j].Insert(48 * (k + 1) + k, "\n");
+									}
 									this.textBox1.Text = this.textBox1.Text + "\nСектор № " + j.ToString() + "\n";
 									this.logToAscii(this.sectorsStr[j]);
 								}
@@ -376,7 +388,15 @@ namespace ZenmeVex
 				bool? fromFile = this.checkBoxWdFile.IsChecked;
 				if (fromFile.GetValueOrDefault() && fromFile != null)
 				{
-					data = File.ReadAllBytes(this.wdFileName);
+					try
+					{
+						data = File.ReadAllBytes(this.wdFileName);
+					}
+					catch (Exception ex)
+					{
+						MessageBox.Show("Error: Could not read file from disk. Original error: " + ex.Message);
+						return;
+					}
 				}
 				else
 				{
@@ -596,7 +616,7 @@ namespace ZenmeVex
 					else
 					{
 						Bpu.f_waitSt = true;
-						bool transportKey = key.Contains("FFFF");
+						bool transportKey = key == "FFFFFF";
 						if (transportKey)
 						{
 							Bpu.Sp.Write(command, 0, 2);
@@ -709,7 +729,7 @@ namespace ZenmeVex
 					}
 					Bpu.f_waitSt = true;
 					key = this.comboBoxKeyType.Text + key;
-					bool transportKey = key.Contains("FFFF");
+					bool transportKey = key == this.comboBoxKeyType.Text + "FFFFFF";
 					if (transportKey)
 					{
 						Bpu.Sp.Write(command, 0, 2);
@@ -782,6 +802,7 @@ namespace ZenmeVex
 
 		private void Window_Closed(object sender, EventArgs e)
 		{
+			this.timer3.Stop();
 			Bpu.f_rfidMode = false;
 		}
 
