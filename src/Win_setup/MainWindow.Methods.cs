@@ -33,12 +33,7 @@ namespace ZenmeVex
 
         private void butLU_Click(object sender, RoutedEventArgs e)
         {
-            int b;
-            if (!int.TryParse(textBoxL.Text, out b))
-            {
-                MessageBox.Show("Имеется значение неверного формата");
-                return;
-            }
+            if (!getNum(textBoxL, out int b)) return;
             b++;
             if (b > 204 || b < 100)
             {
@@ -51,12 +46,7 @@ namespace ZenmeVex
 
         private void butLD_Click(object sender, RoutedEventArgs e)
         {
-            int b;
-            if (!int.TryParse(textBoxL.Text, out b))
-            {
-                MessageBox.Show("Имеется значение неверного формата");
-                return;
-            }
+            if (!getNum(textBoxL, out int b)) return;
             b--;
             if (b > 204 || b < 100)
             {
@@ -69,12 +59,7 @@ namespace ZenmeVex
 
         private void butWU_Click(object sender, RoutedEventArgs e)
         {
-            int b;
-            if (!int.TryParse(textBoxW.Text, out b))
-            {
-                MessageBox.Show("Имеется значение неверного формата");
-                return;
-            }
+            if (!getNum(textBoxW, out int b)) return;
             b++;
             if (b > 82 || b < 44)
             {
@@ -87,12 +72,7 @@ namespace ZenmeVex
 
         private void butWD_Click(object sender, RoutedEventArgs e)
         {
-            int b;
-            if (!int.TryParse(textBoxW.Text, out b))
-            {
-                MessageBox.Show("Имеется значение неверного формата");
-                return;
-            }
+            if (!getNum(textBoxW, out int b)) return;
             b--;
             if (b > 82 || b < 44)
             {
@@ -105,12 +85,7 @@ namespace ZenmeVex
 
         private void butBCPU_Click(object sender, RoutedEventArgs e)
         {
-            int b;
-            if (!int.TryParse(textBoxBCP.Text, out b))
-            {
-                MessageBox.Show("Имеется значение неверного формата");
-                return;
-            }
+            if (!getNum(textBoxBCP, out int b)) return;
             b++;
             if (b > 200 || b < 30)
             {
@@ -123,12 +98,7 @@ namespace ZenmeVex
 
         private void butBCPD_Click(object sender, RoutedEventArgs e)
         {
-            int b;
-            if (!int.TryParse(textBoxBCP.Text, out b))
-            {
-                MessageBox.Show("Имеется значение неверного формата");
-                return;
-            }
+            if (!getNum(textBoxBCP, out int b)) return;
             b--;
             if (b > 200 || b < 30)
             {
@@ -141,12 +111,7 @@ namespace ZenmeVex
 
         private void butLBU_Click(object sender, RoutedEventArgs e)
         {
-            int b;
-            if (!int.TryParse(textBoxLB.Text, out b))
-            {
-                MessageBox.Show("Имеется значение неверного формата");
-                return;
-            }
+            if (!getNum(textBoxLB, out int b)) return;
             b++;
             if (b > 200 || b < 0)
             {
@@ -159,12 +124,7 @@ namespace ZenmeVex
 
         private void butLBD_Click(object sender, RoutedEventArgs e)
         {
-            int b;
-            if (!int.TryParse(textBoxLB.Text, out b))
-            {
-                MessageBox.Show("Имеется значение неверного формата");
-                return;
-            }
+            if (!getNum(textBoxLB, out int b)) return;
             b--;
             if (b > 200 || b < 0)
             {
@@ -177,12 +137,7 @@ namespace ZenmeVex
 
         private void butUBU_Click(object sender, RoutedEventArgs e)
         {
-            int b;
-            if (!int.TryParse(textBoxUB.Text, out b))
-            {
-                MessageBox.Show("Имеется значение неверного формата");
-                return;
-            }
+            if (!getNum(textBoxUB, out int b)) return;
             b++;
             if (b > 80 || b < 0)
             {
@@ -195,12 +150,7 @@ namespace ZenmeVex
 
         private void butUBD_Click(object sender, RoutedEventArgs e)
         {
-            int b;
-            if (!int.TryParse(textBoxUB.Text, out b))
-            {
-                MessageBox.Show("Имеется значение неверного формата");
-                return;
-            }
+            if (!getNum(textBoxUB, out int b)) return;
             b--;
             if (b > 80 || b < 0)
             {
@@ -213,12 +163,7 @@ namespace ZenmeVex
 
         private void butLCLU_Click(object sender, RoutedEventArgs e)
         {
-            int b;
-            if (!int.TryParse(textBoxCL.Text, out b))
-            {
-                MessageBox.Show("Имеется значение неверного формата");
-                return;
-            }
+            if (!getNum(textBoxCL, out int b)) return;
             b++;
             if (b > 40 || b < -40)
             {
@@ -231,12 +176,7 @@ namespace ZenmeVex
 
         private void butLCLD_Click(object sender, RoutedEventArgs e)
         {
-            int b;
-            if (!int.TryParse(textBoxCL.Text, out b))
-            {
-                MessageBox.Show("Имеется значение неверного формата");
-                return;
-            }
+            if (!getNum(textBoxCL, out int b)) return;
             b--;
             if (b > 40 || b < -40)
             {
@@ -245,6 +185,13 @@ namespace ZenmeVex
             }
 
             textBoxCL.Text = b.ToString();
+        }
+
+        bool getNum(TextBox tb, out int b)
+        {
+            if (int.TryParse(tb.Text, out b)) return true;
+            MessageBox.Show("Имеется значение неверного формата");
+            return false;
         }
 
         bool WaitAnswer(int secunds)
@@ -510,12 +457,7 @@ namespace ZenmeVex
                 return;
             }
 
-            int b;
-            if (!int.TryParse(textBoxPosBC.Text, out b))
-            {
-                MessageBox.Show("Имеется значение неверного формата");
-                return;
-            }
+            if (!getNum(textBoxPosBC, out int b)) return;
             b--;
             if (b > 200 || b < 30)
             {
@@ -542,12 +484,7 @@ namespace ZenmeVex
                 return;
             }
 
-            int b;
-            if (!int.TryParse(textBoxPosBC.Text, out b))
-            {
-                MessageBox.Show("Имеется значение неверного формата");
-                return;
-            }
+            if (!getNum(textBoxPosBC, out int b)) return;
             b++;
             if (b > 200 || b < 30)
             {
@@ -596,12 +533,7 @@ namespace ZenmeVex
                 return;
             }
 
-            int b;
-            if (!int.TryParse(textBoxPosBC.Text, out b))
-            {
-                MessageBox.Show("Имеется значение неверного формата");
-                return;
-            }
+            if (!getNum(textBoxPosBC, out int b)) return;
             S_BCP = b.ToString("D3");
             if (!outPar(2, S_BCP))
             {
