@@ -1,32 +1,24 @@
-  using Microsoft.Win32;
+using Microsoft.Win32;
 using System;
-using System.CodeDom.Compiler;
 using System.Collections.Generic;
 using System.IO;
 using System.IO.Ports;
-using System.Runtime.CompilerServices;
 using System.Text;
 using System.Threading;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
-using System.Windows.Markup;
 using System.Windows.Media;
-using System.Windows.Media.Animation;
-using System.Windows.Media.Effects;
-using System.Windows.Media.Media3D;
-using System.Windows.Media.TextFormatting;
 using System.Windows.Threading;
 
 namespace ZenmeVex
 {
-	public partial class Window1 : Window, IComponentConnector
+	public partial class Window1 : Window
 	{
 		public Window1()
 		{
 			this.InitializeComponent();
-			bool missingDir = !Directory.Exists(Window1.workParth);
-			if (missingDir)
+			if (!Directory.Exists(Window1.workParth))
 			{
 				Directory.CreateDirectory(Window1.workParth);
 			}
@@ -39,8 +31,7 @@ namespace ZenmeVex
 			string fileToOpen = "";
 			this.openFileDialog1.FileName = "";
 			bool? dialogResult = this.openFileDialog1.ShowDialog();
-			bool accepted = dialogResult.GetValueOrDefault() && dialogResult != null;
-			if (accepted)
+			if (dialogResult == true)
 			{
 				try
 				{
@@ -52,8 +43,7 @@ namespace ZenmeVex
 					return;
 				}
 			}
-			bool noFile = fileToOpen == "";
-			if (!noFile)
+			if (fileToOpen != "")
 			{
 				try
 				{
@@ -83,26 +73,21 @@ namespace ZenmeVex
 			{
 				return false;
 			}
-			bool result;
 			while (Bpu.f_waitSt)
 			{
 				Thread.Sleep(1000);
 				secunds--;
-				bool timedOut = secunds == 0;
-				if (timedOut)
+				if (secunds == 0)
 				{
-					result = !Bpu.f_waitSt;
-					return result;
+					return !Bpu.f_waitSt;
 				}
 			}
-			result = true;
-			return result;
+			return true;
 		}
 
 		private void Window_Loaded(object sender, RoutedEventArgs e)
 		{
-			bool keysFileExists = File.Exists(Window1.workParth + "keys.txt");
-			if (keysFileExists)
+			if (File.Exists(Window1.workParth + "keys.txt"))
 			{
 				this.comboBoxKeyVal.Items.Clear();
 				this.saveKeys = File.ReadAllLines(Window1.workParth + "keys.txt");
@@ -136,11 +121,9 @@ namespace ZenmeVex
 
 		private void timer3_Tick(object sender, EventArgs e)
 		{
-			bool isOpen = Bpu.Sp.IsOpen;
-			if (isOpen)
+			if (Bpu.Sp.IsOpen)
 			{
-				bool ctsHolding = Bpu.Sp.CtsHolding;
-				if (ctsHolding)
+				if (Bpu.Sp.CtsHolding)
 				{
 					this.Prn_rdy.Fill = Brushes.Green;
 				}
@@ -159,39 +142,31 @@ namespace ZenmeVex
 		{
 			int sectorFrom = 0;
 			int sectorTo = 0;
-			bool portClosed = !Bpu.Sp.IsOpen;
-			if (portClosed)
+			if (!Bpu.Sp.IsOpen)
 			{
 				MessageBox.Show("ПОРТ ЗАКРЫТ");
 			}
 			else
 			{
-				bool? readAll = this.checkBoxRd.IsChecked;
-				if (!readAll.GetValueOrDefault() && readAll != null)
+				if (this.checkBoxRd.IsChecked == false)
 				{
-					this.AdrFrom = this.comboBoxRDFrom.Text.ToString();
-					this.AdrTo = this.comboBoxRDTo.Text.ToString();
+					this.AdrFrom = this.comboBoxRDFrom.Text;
+					this.AdrTo = this.comboBoxRDTo.Text;
 					sectorFrom = Convert.ToInt32(this.AdrFrom);
 					sectorTo = Convert.ToInt32(this.AdrTo);
-					bool reversed = sectorTo < sectorFrom;
-					if (reversed)
+					if (sectorTo < sectorFrom)
 					{
 						this.AdrTo = this.AdrFrom;
 						this.comboBoxRDTo.Text = this.AdrFrom;
 						sectorTo = sectorFrom;
 					}
 				}
-				byte[] command = new byte[]
-				{
-					27,
-					22
-				};
+				byte[] command = new byte[] { 0x1B, 0x16 };
 				string cardType = "";
 				switch (this.typeRF)
 				{
 				case 1:
-					readAll = this.checkBoxRd.IsChecked;
-					if (readAll.GetValueOrDefault() && readAll != null)
+					if (this.checkBoxRd.IsChecked == true)
 					{
 						this.AdrFrom = "00";
 						sectorFrom = 0;
@@ -201,8 +176,7 @@ namespace ZenmeVex
 					cardType = "1";
 					break;
 				case 2:
-					readAll = this.checkBoxRd.IsChecked;
-					if (readAll.GetValueOrDefault() && readAll != null)
+					if (this.checkBoxRd.IsChecked == true)
 					{
 						this.AdrFrom = "04";
 						sectorFrom = 4;
@@ -212,8 +186,7 @@ namespace ZenmeVex
 					cardType = "2";
 					break;
 				case 4:
-					readAll = this.checkBoxRd.IsChecked;
-					if (readAll.GetValueOrDefault() && readAll != null)
+					if (this.checkBoxRd.IsChecked == true)
 					{
 						this.AdrFrom = "00";
 						sectorFrom = 0;
@@ -226,8 +199,7 @@ namespace ZenmeVex
 				int bufferSize = 0;
 				for (int i = sectorFrom; i < sectorTo + 1; i++)
 				{
-					bool smallSector = i < 32;
-					if (smallSector)
+					if (i < 32)
 					{
 						bufferSize += 48;
 					}
@@ -236,28 +208,17 @@ namespace ZenmeVex
 						bufferSize += 240;
 					}
 				}
-				bool tooLarge = bufferSize > 1000;
-				if (tooLarge)
+				if (bufferSize > 1000)
 				{
 					MessageBox.Show("Превышен лимит объема буфера считывателя\n разбейте на несколько частей");
 					return;
 				}
-				this.logstr = string.Concat(new string[]
-				{
-					"1B 16 '",
-					cardType,
-					"' '",
-					this.AdrFrom,
-					"' '",
-					this.AdrTo,
-					"'"
-				});
+				this.logstr = "1B 16 '" + cardType + "' '" + this.AdrFrom + "' '" + this.AdrTo + "'";
 				Log.DPC(this.logstr);
 				Bpu.f_waitSt = true;
 				Bpu.Sp.Write(command, 0, 2);
 				Bpu.Sp.Write(cardType + this.AdrFrom + this.AdrTo);
-				bool noAnswer = !this.WaitAnswer(10);
-				if (noAnswer)
+				if (!this.WaitAnswer(10))
 				{
 					Log.DPC("ПРИНТЕР НЕ ОТВЕЧАЕТ");
 					MessageBox.Show("ПРИНТЕР НЕ ОТВЕЧАЕТ");
@@ -270,8 +231,7 @@ namespace ZenmeVex
 					Array.Copy(Bpu.InpBuf, this.InpBuf, Bpu.InpBuf.Length);
 					this.InpStr = Bpu.InpStr;
 					this.InpStrHex = Bpu.InpStrHex;
-					bool? dump = this.checkBoxDump.IsChecked;
-					if (!dump.GetValueOrDefault() && dump != null)
+					if (this.checkBoxDump.IsChecked == false)
 					{
 						this.textBox1.Text = this.textBox1.Text + '\n' + Bpu.InpStrHex;
 					}
@@ -282,8 +242,7 @@ namespace ZenmeVex
 						{
 							MessageBox.Show("Получено " + this.BufByte.Length.ToString() + " Байт");
 							Log.DPC("Получено " + this.BufByte.Length.ToString() + " Байт");
-							bool? toFile = this.checkBoxRdFile.IsChecked;
-							if (toFile.GetValueOrDefault() && toFile != null)
+							if (this.checkBoxRdFile.IsChecked == true)
 							{
 								byte[] data = new byte[this.BufByte.Length - 5];
 								Array.Copy(this.BufByte, 5, data, 0, this.BufByte.Length - 5);
@@ -293,9 +252,7 @@ namespace ZenmeVex
 							hex = hex.Replace("\n", "");
 							string rest = hex;
 							string sector = hex;
-							dump = this.checkBoxDump.IsChecked;
-							bool noDump = !(dump.GetValueOrDefault() && dump != null);
-							if (!noDump)
+							if (this.checkBoxDump.IsChecked == true)
 							{
 								this.textBox1.Text = "";
 								for (int j = sectorFrom; j < sectorTo + 1; j++)
@@ -361,21 +318,18 @@ namespace ZenmeVex
 
 		private void butWd_Click(object sender, RoutedEventArgs e)
 		{
-			bool portClosed = !Bpu.Sp.IsOpen;
-			if (portClosed)
+			if (!Bpu.Sp.IsOpen)
 			{
 				MessageBox.Show("ПОРТ ЗАКРЫТ");
 			}
 			else
 			{
-				bool? lockChecked = this.checkBoxLock.IsChecked;
-				bool withLock = lockChecked.GetValueOrDefault() && lockChecked != null;
-				if (withLock)
+				if (this.checkBoxLock.IsChecked == true)
 				{
 					MessageBoxResult answer = MessageBox.Show("После записи будет установлена защита зоны\n на чтение по ключу А\n на запись по ключу В  \nПродолжить? ", "Внимание!", MessageBoxButton.YesNo, MessageBoxImage.Question);
 					if (answer == MessageBoxResult.No)
 					{
-						this.checkBoxLock.IsChecked = new bool?(false);
+						this.checkBoxLock.IsChecked = false;
 						return;
 					}
 				}
@@ -385,8 +339,7 @@ namespace ZenmeVex
 				}
 				int byteCount = 0;
 				byte[] data = new byte[1];
-				bool? fromFile = this.checkBoxWdFile.IsChecked;
-				if (fromFile.GetValueOrDefault() && fromFile != null)
+				if (this.checkBoxWdFile.IsChecked == true)
 				{
 					try
 					{
@@ -403,34 +356,27 @@ namespace ZenmeVex
 					data = this.win1251.GetBytes(this.textBoxWd.Text);
 				}
 				byteCount = data.Length;
-				bool empty = byteCount == 0;
-				if (empty)
+				if (byteCount == 0)
 				{
 					MessageBox.Show("Размер буфера записи  в БСК нулевой ", "Запись в БСК");
 					Log.DPC("Размер буфера записи нулевой ");
 				}
 				else
 				{
-					bool tooLarge = data.Length > this.maxByteWd;
-					if (tooLarge)
+					if (data.Length > this.maxByteWd)
 					{
 						MessageBox.Show("Превышение размера буфера записи в БСК", "Запись в БСК");
 						Log.DPC("Превышение размера буфера при записи в БСК");
 					}
 					else
 					{
-						byte[] command = new byte[]
-						{
-							27,
-							23
-						};
+						byte[] command = new byte[] { 0x1B, 0x17 };
 						string cardType = "";
 						switch (this.typeRF)
 						{
 						case 1:
 							cardType = "1";
-							lockChecked = this.checkBoxLock.IsChecked;
-							if (lockChecked.GetValueOrDefault() && lockChecked != null)
+							if (this.checkBoxLock.IsChecked == true)
 							{
 								this.Zstr = "2";
 							}
@@ -440,36 +386,22 @@ namespace ZenmeVex
 							break;
 						case 4:
 							cardType = "4";
-							lockChecked = this.checkBoxLock.IsChecked;
-							if (lockChecked.GetValueOrDefault() && lockChecked != null)
+							if (this.checkBoxLock.IsChecked == true)
 							{
 								this.Zstr = "2";
 							}
 							break;
 						}
-						this.logstr = string.Concat(new string[]
-						{
-							"1B 17 '",
-							cardType,
-							"' '",
-							this.Zstr,
-							"' '",
-							this.comboBoxWdFrom.Text,
-							"'"
-						});
+						this.logstr = "1B 17 '" + cardType + "' '" + this.Zstr + "' '" + this.comboBoxWdFrom.Text + "'";
 						Bpu.f_waitSt = true;
 						Bpu.Sp.Write(command, 0, 2);
 						Bpu.Sp.Write(cardType + this.Zstr + this.comboBoxWdFrom.Text);
-						byte[] etx = new byte[]
-						{
-							3
-						};
+						byte[] etx = new byte[] { 0x03 };
 						this.logstr = this.logstr + this.convToStrX2(data);
 						Log.DPC(this.logstr);
 						Bpu.Sp.Write(data, 0, data.Length);
 						Bpu.Sp.Write(etx, 0, 1);
-						bool noAnswer = !this.WaitAnswer(10);
-						if (noAnswer)
+						if (!this.WaitAnswer(10))
 						{
 							Log.DPC("ПРИНТЕР НЕ ОТВЕЧАЕТ");
 							MessageBox.Show("ПРИНТЕР НЕ ОТВЕЧАЕТ");
@@ -515,12 +447,9 @@ namespace ZenmeVex
 									Log.DPC("Ошибка доступа ");
 									MessageBox.Show("Ошибка доступа");
 									break;
-								default:
-									if (status == 247)
-									{
-										Log.DPC("Ошибка записи ");
-										MessageBox.Show("Ошибка записи");
-									}
+								case 247:
+									Log.DPC("Ошибка записи ");
+									MessageBox.Show("Ошибка записи");
 									break;
 								}
 							}
@@ -534,14 +463,13 @@ namespace ZenmeVex
 		{
 			SaveFileDialog saveFileDialog = new SaveFileDialog();
 			bool? dialogResult = saveFileDialog.ShowDialog();
-			bool accepted = dialogResult.GetValueOrDefault() && dialogResult != null;
-			if (accepted)
+			if (dialogResult == true)
 			{
 				this.rdFileName = saveFileDialog.FileName;
 			}
 			else
 			{
-				this.checkBoxRdFile.IsChecked = new bool?(false);
+				this.checkBoxRdFile.IsChecked = false;
 			}
 		}
 
@@ -551,8 +479,7 @@ namespace ZenmeVex
 			this.wdFileName = "";
 			this.openFileDialog1.FileName = "";
 			bool? dialogResult = this.openFileDialog1.ShowDialog();
-			bool accepted = dialogResult.GetValueOrDefault() && dialogResult != null;
-			if (accepted)
+			if (dialogResult == true)
 			{
 				try
 				{
@@ -561,12 +488,12 @@ namespace ZenmeVex
 				catch (Exception ex)
 				{
 					MessageBox.Show("Error: Could not read file from disk. Original error: " + ex.Message);
-					this.checkBoxWdFile.IsChecked = new bool?(false);
+					this.checkBoxWdFile.IsChecked = false;
 				}
 			}
 			else
 			{
-				this.checkBoxWdFile.IsChecked = new bool?(false);
+				this.checkBoxWdFile.IsChecked = false;
 			}
 		}
 
@@ -583,41 +510,32 @@ namespace ZenmeVex
 
 		private void buttonWdE2_Click(object sender, RoutedEventArgs e)
 		{
-			bool portClosed = !Bpu.Sp.IsOpen;
-			if (portClosed)
+			if (!Bpu.Sp.IsOpen)
 			{
 				MessageBox.Show("ПОРТ ЗАКРЫТ");
 			}
 			else
 			{
-				bool fieldsEmpty = this.comboBoxKeyVal.Text == "" || this.comboBoxKeyType.Text == "";
-				if (fieldsEmpty)
+				if (this.comboBoxKeyVal.Text == "" || this.comboBoxKeyType.Text == "")
 				{
 					MessageBox.Show("Поле типа или значения ключа не заполнено");
 				}
 				else
 				{
-					bool plainType = this.comboBoxKeyType.Text == "A" || this.comboBoxKeyType.Text == "B";
-					if (plainType)
+					if (this.comboBoxKeyType.Text == "A" || this.comboBoxKeyType.Text == "B")
 					{
 						this.comboBoxKeyType.Text = "E" + this.comboBoxKeyType.Text;
 					}
-					byte[] command = new byte[]
-					{
-						27,
-						24
-					};
+					byte[] command = new byte[] { 0x1B, 0x18 };
 					string key = this.comboBoxKeyVal.Text;
-					bool badLength = key == "" || key.Length != 6;
-					if (badLength)
+					if (key == "" || key.Length != 6)
 					{
 						MessageBox.Show("Длина ключа должна быть = 6 ");
 					}
 					else
 					{
 						Bpu.f_waitSt = true;
-						bool transportKey = key == "FFFFFF";
-						if (transportKey)
+						if (key == "FFFFFF")
 						{
 							Bpu.Sp.Write(command, 0, 2);
 							Bpu.Sp.Write(this.comboBoxKeyType.Text);
@@ -633,16 +551,14 @@ namespace ZenmeVex
 							this.logstr = "Запись ключа  1B 18 " + key;
 							Log.DPC(this.logstr);
 						}
-						bool noAnswer = !this.WaitAnswer(10);
-						if (noAnswer)
+						if (!this.WaitAnswer(10))
 						{
 							Log.DPC("ПРИНТЕР НЕ ОТВЕЧАЕТ");
 							MessageBox.Show("ПРИНТЕР НЕ ОТВЕЧАЕТ");
 						}
 						else
 						{
-							TextBox textBox = this.textBox1;
-							textBox.Text = textBox.Text + '\n' + Bpu.InpStrHex;
+							this.textBox1.Text = this.textBox1.Text + '\n' + Bpu.InpStrHex;
 							int status = Bpu.InpBuf[2];
 							if (status != 0)
 							{
@@ -673,38 +589,29 @@ namespace ZenmeVex
 
 		private void buttonKeySet_Click(object sender, RoutedEventArgs e)
 		{
-			bool portClosed = !Bpu.Sp.IsOpen;
-			if (portClosed)
+			if (!Bpu.Sp.IsOpen)
 			{
 				MessageBox.Show("ПОРТ ЗАКРЫТ");
 			}
 			else
 			{
-				bool typeEmpty = this.comboBoxKeyType.Text == "";
-				if (typeEmpty)
+				if (this.comboBoxKeyType.Text == "")
 				{
 					MessageBox.Show("Поле типа ключа не заполнено");
 				}
 				else
 				{
-					byte[] command = new byte[]
-					{
-						27,
-						21
-					};
+					byte[] command = new byte[] { 0x1B, 0x15 };
 					string key = "";
-					bool plainType = this.comboBoxKeyType.Text == "A" || this.comboBoxKeyType.Text == "B";
-					if (plainType)
+					if (this.comboBoxKeyType.Text == "A" || this.comboBoxKeyType.Text == "B")
 					{
-						bool valueEmpty = this.comboBoxKeyVal.Text == "";
-						if (valueEmpty)
+						if (this.comboBoxKeyVal.Text == "")
 						{
 							MessageBox.Show("Поле значения ключа не заполнено");
 							return;
 						}
 						key = this.comboBoxKeyVal.Text;
-						bool badLength = key.Length != 6;
-						if (badLength)
+						if (key.Length != 6)
 						{
 							MessageBox.Show("Длина ключа должна быть = 6");
 							return;
@@ -712,25 +619,22 @@ namespace ZenmeVex
 						bool known = false;
 						foreach (string saved in this.saveKeys)
 						{
-							bool same = saved == key;
-							if (same)
+							if (saved == key)
 							{
 								known = true;
 							}
 						}
-						bool isNew = !known;
-						if (isNew)
+						if (!known)
 						{
 							this.comboBoxKeyVal.Items.Add(key);
-							Array.Resize<string>(ref this.saveKeys, this.saveKeys.Length + 1);
+							Array.Resize(ref this.saveKeys, this.saveKeys.Length + 1);
 							this.saveKeys[this.saveKeys.Length - 1] = key;
 							File.WriteAllLines(Window1.workParth + "keys.txt", this.saveKeys);
 						}
 					}
 					Bpu.f_waitSt = true;
 					key = this.comboBoxKeyType.Text + key;
-					bool transportKey = key == this.comboBoxKeyType.Text + "FFFFFF";
-					if (transportKey)
+					if (key == this.comboBoxKeyType.Text + "FFFFFF")
 					{
 						Bpu.Sp.Write(command, 0, 2);
 						Bpu.Sp.Write(this.comboBoxKeyType.Text);
@@ -745,16 +649,14 @@ namespace ZenmeVex
 						this.logstr = "Установка ключа  1B 15 " + key;
 						Log.DPC(this.logstr);
 					}
-					bool noAnswer = !this.WaitAnswer(10);
-					if (noAnswer)
+					if (!this.WaitAnswer(10))
 					{
 						Log.DPC("ПРИНТЕР НЕ ОТВЕЧАЕТ");
 						MessageBox.Show("ПРИНТЕР НЕ ОТВЕЧАЕТ");
 					}
 					else
 					{
-						TextBox textBox = this.textBox1;
-						textBox.Text = textBox.Text + '\n' + Bpu.InpStrHex;
+						this.textBox1.Text = this.textBox1.Text + '\n' + Bpu.InpStrHex;
 						int status = Bpu.InpBuf[2];
 						if (status != 0)
 						{
@@ -785,8 +687,7 @@ namespace ZenmeVex
 							key = Bpu.InpStr;
 							Log.DPC("Ключ установлен");
 							MessageBox.Show("Ключ установлен");
-							bool transportAnswer = Bpu.InpBuf[3] == 255;
-							if (transportAnswer)
+							if (Bpu.InpBuf[3] == 255)
 							{
 								key = "FFFFFF";
 							}
@@ -830,8 +731,7 @@ namespace ZenmeVex
 
 		private void button1_Click_1(object sender, RoutedEventArgs e)
 		{
-			bool portClosed = !Bpu.Sp.IsOpen;
-			if (portClosed)
+			if (!Bpu.Sp.IsOpen)
 			{
 				MessageBox.Show("ПОРТ ЗАКРЫТ");
 			}
@@ -839,15 +739,9 @@ namespace ZenmeVex
 			{
 				Log.DPC(" Чтение ТТ 1B 16 35");
 				Bpu.f_waitSt = true;
-				byte[] command = new byte[]
-				{
-					27,
-					22,
-					53
-				};
+				byte[] command = new byte[] { 0x1B, 0x16, 0x35 };
 				Bpu.Sp.Write(command, 0, 3);
-				bool noAnswer = !this.WaitAnswer(10);
-				if (noAnswer)
+				if (!this.WaitAnswer(10))
 				{
 					Log.DPC("ПРИНТЕР НЕ ОТВЕЧАЕТ");
 					MessageBox.Show("ПРИНТЕР НЕ ОТВЕЧАЕТ");
@@ -860,8 +754,7 @@ namespace ZenmeVex
 					Array.Copy(Bpu.InpBuf, this.InpBuf, Bpu.InpBuf.Length);
 					this.InpStr = Bpu.InpStr;
 					this.InpStrHex = Bpu.InpStrHex;
-					TextBox textBox = this.textBox1;
-					textBox.Text = textBox.Text + '\n' + this.InpStrHex;
+					this.textBox1.Text = this.textBox1.Text + '\n' + this.InpStrHex;
 					int status = Bpu.InpBuf[2];
 					if (status <= 128)
 					{
@@ -869,8 +762,7 @@ namespace ZenmeVex
 						{
 							MessageBox.Show("Прочитано " + (this.BufByte.Length - 5).ToString() + " Байт");
 							Log.DPC("Прочитано " + this.BufByte.Length.ToString() + " Байт");
-							bool? toFile = this.checkBoxRdFile.IsChecked;
-							if (toFile.GetValueOrDefault() && toFile != null)
+							if (this.checkBoxRdFile.IsChecked == true)
 							{
 								byte[] data = new byte[this.BufByte.Length - 3];
 								Array.Copy(this.BufByte, 3, data, 0, this.BufByte.Length - 3);
@@ -940,13 +832,11 @@ namespace ZenmeVex
 
 		private void comboBoxKeyType_DropDownClosed(object sender, EventArgs e)
 		{
-			bool notPlainType = this.comboBoxKeyType.Text != "A" && this.comboBoxKeyType.Text != "B";
-			if (notPlainType)
+			if (this.comboBoxKeyType.Text != "A" && this.comboBoxKeyType.Text != "B")
 			{
 				this.comboBoxKeyVal.Text = "";
 			}
-			bool transportType = this.comboBoxKeyType.Text == "T";
-			if (transportType)
+			if (this.comboBoxKeyType.Text == "T")
 			{
 				this.comboBoxKeyVal.IsEnabled = false;
 			}
@@ -962,8 +852,7 @@ namespace ZenmeVex
 			this.butRD.IsEnabled = false;
 			this.textBoxUid.Text = "";
 			this.textBoxType.Text = "";
-			bool portClosed = !Bpu.Sp.IsOpen;
-			if (portClosed)
+			if (!Bpu.Sp.IsOpen)
 			{
 				MessageBox.Show("ПОРТ ЗАКРЫТ");
 			}
@@ -972,16 +861,13 @@ namespace ZenmeVex
 				Log.DPC("1B 14 -- Поиск БСК");
 				Bpu.f_waitSt = true;
 				Bpu.Sp.Write(this.CmdFindRF, 0, 2);
-				bool noAnswer = !this.WaitAnswer(30);
-				if (noAnswer)
+				if (!this.WaitAnswer(30))
 				{
 					Log.DPC("ПРИНТЕР НЕ ОТВЕЧАЕТ");
 					MessageBox.Show("ПРИНТЕР НЕ ОТВЕЧАЕТ");
 				}
 				else
 				{
-					this.BufByte = new byte[Bpu.BufByte.Length];
-					this.InpBuf = new int[Bpu.InpBuf.Length];
 					this.BufByte = new byte[Bpu.BufByte.Length];
 					this.InpBuf = new int[Bpu.InpBuf.Length];
 					Array.Copy(Bpu.BufByte, this.BufByte, Bpu.BufByte.Length);
@@ -1029,8 +915,7 @@ namespace ZenmeVex
 							for (int i = 0; i < 16; i++)
 							{
 								string item = i.ToString();
-								bool oneDigit = item.Length == 1;
-								if (oneDigit)
+								if (item.Length == 1)
 								{
 									item = "0" + item;
 								}
@@ -1060,8 +945,7 @@ namespace ZenmeVex
 							for (int j = 4; j < 16; j++)
 							{
 								string item = j.ToString();
-								bool oneDigit = item.Length == 1;
-								if (oneDigit)
+								if (item.Length == 1)
 								{
 									item = "0" + item;
 								}
@@ -1092,8 +976,7 @@ namespace ZenmeVex
 							for (int k = 0; k < 40; k++)
 							{
 								string item = k.ToString();
-								bool oneDigit = item.Length == 1;
-								if (oneDigit)
+								if (item.Length == 1)
 								{
 									item = "0" + item;
 								}
@@ -1130,11 +1013,9 @@ namespace ZenmeVex
 		private string convToStrX2(byte[] ConvBuf)
 		{
 			string result = "";
-			int i = 0;
-			while (i <= ConvBuf.Length - 1)
+			for (int i = 0; i < ConvBuf.Length; i++)
 			{
 				result = result + " " + ConvBuf[i].ToString("X2");
-				i++;
 			}
 			return result;
 		}
@@ -1149,8 +1030,7 @@ namespace ZenmeVex
 				for (int j = 0; j < hexBytes.Length; j++)
 				{
 					block[j] = Convert.ToByte(hexBytes[j], 16);
-					bool control = block[j] < 32;
-					if (control)
+					if (block[j] < 32)
 					{
 						block[j] = 46;
 					}
@@ -1185,15 +1065,7 @@ namespace ZenmeVex
 
 		private string logstr = "";
 
-		private byte[] trans_key = new byte[]
-		{
-			byte.MaxValue,
-			byte.MaxValue,
-			byte.MaxValue,
-			byte.MaxValue,
-			byte.MaxValue,
-			byte.MaxValue
-		};
+		private byte[] trans_key = new byte[] { 0xFF, 0xFF, 0xFF, 0xFF, 0xFF, 0xFF };
 
 		private string rdFileName = "";
 
@@ -1209,31 +1081,13 @@ namespace ZenmeVex
 
 		private string[] saveKeys;
 
-		private byte[] CmdFindRF = new byte[]
-		{
-			27,
-			20
-		};
+		private byte[] CmdFindRF = new byte[] { 0x1B, 0x14 };
 
-		private byte[] CmdRdSt = new byte[]
-		{
-			27,
-			18
-		};
+		private byte[] CmdRdSt = new byte[] { 0x1B, 0x12 };
 
-		private byte[] CmdFindPort = new byte[]
-		{
-			27,
-			22,
-			126
-		};
+		private byte[] CmdFindPort = new byte[] { 0x1B, 0x16, 0x7E };
 
-		private byte[] CmdProp = new byte[]
-		{
-			27,
-			22,
-			125
-		};
+		private byte[] CmdProp = new byte[] { 0x1B, 0x16, 0x7D };
 
 		private byte[,] sectorsByte = new byte[16, 48];
 
