@@ -53,9 +53,9 @@ namespace ZenmeVex
 
         private void butWrite_Click(object sender, EventArgs e)
         {
-            byte[] sss = File.ReadAllBytes(FileName);
+            byte[] bmpBytes = File.ReadAllBytes(FileName);
             byte[] name = Encoding.GetEncoding(1251).GetBytes("\"" + Path.GetFileName(FileName) + "\"");
-            int imgLen = sss.Length - 62;
+            int imgLen = bmpBytes.Length - 62;
             int hLen = 3 + name.Length + 4;
 
             byte[] com = new byte[hLen + imgLen];
@@ -63,12 +63,12 @@ namespace ZenmeVex
             com[1] = 0x48;//H
             com[2] = picNum;
             Array.Copy(name, 0, com, 3, name.Length);
-            com[hLen - 4] = sss[19];//ширина
-            com[hLen - 3] = sss[18];
-            com[hLen - 2] = sss[23];//высота
-            com[hLen - 1] = sss[22];
-            Array.Copy(sss, 62, com, hLen, imgLen);
-            if (sss[54] == 0)//если 1-й цвет в картинке черный то инвертируем ее
+            com[hLen - 4] = bmpBytes[19];//ширина
+            com[hLen - 3] = bmpBytes[18];
+            com[hLen - 2] = bmpBytes[23];//высота
+            com[hLen - 1] = bmpBytes[22];
+            Array.Copy(bmpBytes, 62, com, hLen, imgLen);
+            if (bmpBytes[54] == 0)//если 1-й цвет в картинке черный то инвертируем ее
             {
                 for (int i = hLen; i < com.Length; i++) com[i] = (byte)(com[i] ^ 0xFF);
             }

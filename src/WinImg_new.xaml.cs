@@ -119,11 +119,6 @@ namespace ZenmeVex
                     MessageBox.Show("ПРИНТЕР НЕ ПОДКЛЮЧЕН ИЛИ НЕ ВКЛЮЧЕН");
                     return;
                 }
-                if (Bpu.Sp.CtsHolding == false)
-                {
-                    MessageBox.Show("ПРИНТЕР НЕ ПОДКЛЮЧЕН ИЛИ НЕ ВКЛЮЧЕН");
-                    return;
-                }
                 progressBar1.Visibility = Visibility.Visible;
                 textBlock1.Text = "ИДЕТ ПОДКЛЮЧЕНИЕ ПРИНТЕРА. ПОДОЖДИТЕ";
                 textBlock1.Visibility = Visibility.Visible;
@@ -363,8 +358,7 @@ namespace ZenmeVex
             pBarAnim.From = 0;
             pBarAnim.To = 100;
             pBarAnim.RepeatBehavior = RepeatBehavior.Forever;
-            Duration duration = TimeSpan.FromMilliseconds(4000);
-            pBarAnim.Duration = duration;
+            pBarAnim.Duration = TimeSpan.FromMilliseconds(4000);
             progressBar1.BeginAnimation(ProgressBar.ValueProperty, pBarAnim);
         }
 
@@ -393,26 +387,26 @@ namespace ZenmeVex
                 MessageBox.Show("Имя файла не задано");
                 return;
             }
-            byte[] sss;
+            byte[] bmpBytes;
             try
             {
-                sss = File.ReadAllBytes(fileToLoad);
+                bmpBytes = File.ReadAllBytes(fileToLoad);
             }
             catch (System.Exception ex)
             {
                 System.Windows.MessageBox.Show("Error: Could not read file from disk. Original error: " + ex.Message);
                 return;
             }
-            if (sss[0] != 0x42 || sss[1] != 0x4d)
+            if (bmpBytes[0] != 0x42 || bmpBytes[1] != 0x4d)
             {
                 MessageBox.Show("Неверный тип файла \n Должен быть монохромный BMP");
                 return;
             }
-            sss[38] = 0xc2;
-            sss[39] = 0x1e;
-            sss[42] = 0xc2;
-            sss[43] = 0x1e;
-            File.WriteAllBytes(fileToLoad, sss);
+            bmpBytes[38] = 0xc2;
+            bmpBytes[39] = 0x1e;
+            bmpBytes[42] = 0xc2;
+            bmpBytes[43] = 0x1e;
+            File.WriteAllBytes(fileToLoad, bmpBytes);
 
         }
         private void button2_Click(object sender, RoutedEventArgs e)
@@ -589,17 +583,17 @@ namespace ZenmeVex
                     return false;
                 }
             }
-            byte[] sss;
+            byte[] bmpBytes;
             try
             {
-                sss = File.ReadAllBytes(FileName);
+                bmpBytes = File.ReadAllBytes(FileName);
             }
             catch (System.Exception ex)
             {
                 System.Windows.MessageBox.Show("Error: Could not read file from disk. Original error: " + ex.Message);
                 return false;
             }
-            if (sss[0] != 0x42 || sss[1] != 0x4d || sss[28] != 1)
+            if (bmpBytes[0] != 0x42 || bmpBytes[1] != 0x4d || bmpBytes[28] != 1)
             {
                 MessageBox.Show("Неверный тип файла \n Должен быть монохромный BMP");
                 return false;
